@@ -144,22 +144,22 @@ internal static class Ui
 	/// <summary>Grid cell colour for a check verdict.</summary>
 	public static TextRole RoleOf(JobStatus status) => status switch
 	{
-		JobStatus.NeedsAttention => TextRole.Bad,
-		JobStatus.Waiting => TextRole.Warn,
-		JobStatus.Healthy or JobStatus.Ended => TextRole.Ok,
+		JobStatus.Problem => TextRole.Bad,
+		JobStatus.Stale => TextRole.Warn,
+		JobStatus.Ok or JobStatus.Running => TextRole.Ok,
 		_ => TextRole.Hint,
 	};
 
 	/// <summary>
 	/// A check that needs attention lists each problem kind once, in order of first appearance.
-	/// Waiting prefers NotChecked; otherwise it shows the last-seen time unless that is within a
+	/// Stale prefers NotChecked; otherwise it shows the last-seen time unless that is within a
 	/// day of DateTime.MinValue, which counts as never seen.
 	/// </summary>
 	public static string StatusText(JobView v) => v.Status switch
 	{
-		JobStatus.NeedsAttention => string.Join(", ", v.Problems.Select(p => p.Kind).Distinct()),
-		JobStatus.NotObserved => "Not run yet",
-		JobStatus.Waiting => string.IsNullOrWhiteSpace(v.NotChecked)
+		JobStatus.Problem => string.Join(", ", v.Problems.Select(p => p.Kind).Distinct()),
+		JobStatus.NeverRun => "Not run yet",
+		JobStatus.Stale => string.IsNullOrWhiteSpace(v.NotChecked)
 			? (v.LastSeenUtc > DateTime.MinValue.AddDays(1) ? "Not read since " + Local(v.LastSeenUtc) : "Not read lately")
 			: v.NotChecked!,
 		_ => v.Status.ToString(),

@@ -29,7 +29,7 @@ static class Endpoints
     {
         // Gesundheit: absichtlich ohne Authentifizierung — für Uptime- und
         // Blackbox-Prüfungen.
-        app.MapGet("/api/health", () => Results.Ok(new { service = Environment.MachineName, version = Version }));
+        app.MapGet("/api/health", () => Results.Ok(new { service = Environment.MachineName, version = Version })).AllowAnonymous();
 
         // Wer bin ich? Konto und besessene Stufe des angemeldeten Benutzers.
         app.MapGet("/api/me", (HttpContext ctx, LocalGroups groups) =>
@@ -42,8 +42,8 @@ static class Endpoints
             return Results.Ok(new MeInfo
             {
                 Account = AccessPolicy.AccountOf(ctx.User),
-                CanRead = level >= AccessLevel.User,
-                CanChange = level >= AccessLevel.Operator,
+                CanRead = level >= AccessLevel.Read,
+                CanChange = level >= AccessLevel.Change,
                 CanChangeServers = servers,
                 Explanation = AccessPolicy.Explain(level, servers),
             });

@@ -26,6 +26,8 @@ internal sealed class AccessHandler(LocalGroups groups) : AuthorizationHandler<A
     protected override Task HandleRequirementAsync
         (AuthorizationHandlerContext context, AccessRequirement requirement)
     {
+        // Nobody signed in has no SIDs to read; the sign-in challenge answers first.
+        if (context.User.Identity?.IsAuthenticated != true) return Task.CompletedTask;
         // Membership is read from the caller's SIDs against the two groups on every evaluation.
         var level = AccessPolicy.Evaluate(AccessPolicy.SidsOf(context.User),
             groups.Users, groups.Admins);
@@ -44,7 +46,7 @@ internal sealed class ServersHandler : AuthorizationHandler<ServersRequirement>
     protected override Task HandleRequirementAsync
         (AuthorizationHandlerContext context, ServersRequirement requirement)
     {
-        if (AccessPolicy.CanChangeServers(AccessPolicy.SidsOf(context.User)))
+        if (context.User.Identity?.IsAuthenticated == true && AccessPolicy.CanChangeServers(AccessPolicy.SidsOf(context.User)))
             context.Succeed(requirement);
         return Task.CompletedTask;
     }

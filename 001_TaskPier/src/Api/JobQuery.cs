@@ -43,7 +43,7 @@ internal static class JobQuery
 
 		// Jobs that are not being checked keep their last known state but are shown as stale.
 		var views = jobs.Select(j => checking && !NotChecked(j) || j.Status == JobStatus.Disabled ? j : AsStale(j))
-			.Where(j => !problemsOnly || j.Problems.Count > 0 || j.Status is JobStatus.Attention or JobStatus.Stale)
+			.Where(j => !problemsOnly || j.Problems.Count > 0 || j.Status is JobStatus.Problem or JobStatus.Stale)
 			.Where(j => string.IsNullOrWhiteSpace(server) || string.Equals(j.Job.Server, server.Trim(), StringComparison.OrdinalIgnoreCase))
 			.Where(j => src is null || j.Job.Source == src)
 			.Where(j => words.All(w => Matches(j.Job, w, fullDetail)))
@@ -53,7 +53,7 @@ internal static class JobQuery
 				LastSeenUtc = j.LastSeenUtc, Override = ov.GetValueOrDefault(j.Job.Key),
 				NotChecked = NotChecked(j) ? notChecked : null,
 			})
-			.OrderBy(v => v.Status == JobStatus.Attention ? 0 : v.Status == JobStatus.Stale ? 1 : 2)
+			.OrderBy(v => v.Status == JobStatus.Problem ? 0 : v.Status == JobStatus.Stale ? 1 : 2)
 			.ThenBy(v => v.Job.Server, StringComparer.OrdinalIgnoreCase)
 			.ThenBy(v => v.Job.SourceName, StringComparer.OrdinalIgnoreCase)
 			.ThenBy(v => v.Job.Name, StringComparer.OrdinalIgnoreCase).ToList();
@@ -112,7 +112,7 @@ internal static class JobQuery
 			MonitoringNote = allowed ? null : note,
 			LastPollUtc = lastPoll, NextPollUtc = nextPoll, PollRunning = polling,
 			JobCount = jobs.Count,
-			ProblemCount = checkedJobs.Count(j => j.Status == JobStatus.Attention)
+			ProblemCount = checkedJobs.Count(j => j.Status == JobStatus.Problem)
 				+ sources.Count(s => s.Down),
 			RunningCount = checkedJobs.Count(j => j.Job.IsRunning),
 			SourcesDown = sources.Count(s => s.Down),

@@ -136,7 +136,7 @@ public static class AlertFormatter
         sb.AppendLine($"  Server: {ServerConfig.DisplayName(s.Server)}");
         sb.AppendLine($"  Source: {s.SourceName}");
         // Only Task Scheduler jobs show their job id after the name.
-        if (s.Job is { } job) sb.AppendLine($"  Job: {job.Name}{(job.Source == JobSource.Task ? " (" + job.JobId + ")" : "")}");
+        if (s.Job is { } job) sb.AppendLine($"  Job: {job.Name}{(job.Source == JobSource.TaskScheduler ? " (" + job.JobId + ")" : "")}");
         if (item.Kind == AlertItemKind.Recovered)
         {
             sb.AppendLine("  It is fine again.");
@@ -171,7 +171,7 @@ public static class AlertFormatter
         ProblemKind.Failed => "Failed",
         ProblemKind.Missed => "Missed",
         ProblemKind.Overrun => "Overrun",
-        ProblemKind.Stale => "Not checking",
+        ProblemKind.NotChecking => "Not checking",
         ProblemKind.PlanLimit => "Plan limit",
         _ => "Unreachable",
     };

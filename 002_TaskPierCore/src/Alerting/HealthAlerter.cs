@@ -42,7 +42,7 @@ public sealed class HealthAlerter
         // Set before the gate is taken, so it shows the latest problem passed in even while an
         // earlier report is still running.
         CurrentProblem = problem;
-        return await ReportSubjectAsync(SubjectKey, ProblemKind.Health, problem,
+        return await ReportSubjectAsync(SubjectKey, ProblemKind.NotChecking, problem,
             (item, now) => AlertFormatter.Health(item, now), settings, ct);
     }
 
@@ -96,7 +96,7 @@ public sealed class HealthAlerter
 
             // The decider gets exactly one subject, so at most one item comes back and Commit
             // yields exactly one state, which Single relies on.
-            var decision = AlertDecider.Decide(states, new[] { subject }, settings, now, attempted: true);
+            var decision = AlertDecider.Decide(states, new[] { subject }, settings, now, forceRecovered: true);
             var item = decision.Items.FirstOrDefault();
             var delivered = false;
             AlertMessage? message = null;
@@ -174,11 +174,4 @@ public sealed class HealthAlerter
             Log.Warning(ex, "TaskPier could not store its own alert state; keeping it in memory");
         }
     }
-}
-
-public enum AlertItemKind
-{
-    Problem,
-    Reminder,
-    Recovered
 }

@@ -215,7 +215,7 @@ public sealed class PollEngine(
                 // Durations are queried only for running jobs with median overrun turned on. That
                 // saves one database query for each idle job.
                 var durations = s.Rules.OverrunUseMedian && job.IsRunning
-                    ? (IReadOnlyList<double>)store.RecentDurations(job.Key) : [];
+                    ? (IReadOnlyList<double>)store.RecentDurations(job.Key, 20) : [];
                 var evaluation = RuleEngine.Evaluate(
                     new JobRuleInput { Job = job, Tracking = tracking, RecentDurations = durations, Override = ov },
                     s.Rules, successCodes, now);
@@ -241,7 +241,7 @@ public sealed class PollEngine(
         {
             Key = read.Key, Server = read.Server, SourceName = sourceStatus.Name,
             Problems = sourceStatus.Down
-                ? [new JobProblem(ProblemKind.SourceUnreachable,
+                ? [new JobProblem(ProblemKind.SourceDown,
                     $"Could not be read for {sourceStatus.ConsecutiveFailures} poll(s) in a row: {sourceStatus.Error}")]
                 : [],
         });

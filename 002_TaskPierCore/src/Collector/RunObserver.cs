@@ -21,7 +21,7 @@ public static class RunObserver
         var runs = new List<RunRecord>();
         // Only Task Scheduler jobs carry a last-run time here; other sources, or a task that has
         // never run, produce no records.
-        if (current.Source != JobSource.Task || current.LastRunUtc is not { } started) return runs;
+        if (current.Source != JobSource.TaskScheduler || current.LastRunUtc is not { } started) return runs;
 
         // A job seen for the first time has no previous snapshot, so its last run counts as new.
         bool sameRunAsBefore = previous?.LastRunUtc is { } prev && prev == started;

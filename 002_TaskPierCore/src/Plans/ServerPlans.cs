@@ -138,6 +138,20 @@ public static class ServerPlan
     public static string WatchingOnlyText(int checkedCount, int inUse)
         => $"TaskPier is watching only {checkedCount} of {Servers(inUse)}: plan limit";
 
+    /// <summary>What the plan is and what it covers now, in the one text the UI and the log show.</summary>
+    public static ServerPlanInfo Describe(PlanKind kind, PlanCoverage c) => new()
+    {
+        Kind = kind,
+        MaxServers = c.Limit,
+        ServersInUse = c.InUse,
+        ServersChecked = c.Checked,
+        OverLimit = c.OverLimit,
+        Text = kind == PlanKind.NotLicensed ? "Not licensed: no server is checked"
+             : c.OverLimit ? WatchingOnlyText(c.Checked, c.InUse)
+             : c.Limit is int n ? $"{kind} plan: up to {Servers(n)}, {c.InUse} in use"
+             : $"{kind} plan: no server limit, {Servers(c.InUse)} in use",
+    };
+
     /// <summary>The problem that stands while a plan watches only part of the estate, or
     /// null when nothing is left out. It says what is wrong and how to put it right,
     /// naming the limit it is working to.</summary>

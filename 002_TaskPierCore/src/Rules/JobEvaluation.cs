@@ -61,7 +61,7 @@ public static partial class RuleEngine
 
         if (IsFailure(job, successCodes))
         {
-            var text = job.Source == JobSource.ScheduledTask
+            var text = job.Source == JobSource.TaskScheduler
                 ? $"Last run {Fmt(job.LastRunUtc)} ended with {job.LastResultText}"
                 : $"Last run {Fmt(job.LastRunUtc)} {(job.LastOutcome == RunOutcome.Canceled ? "was canceled" : "failed")}"
                   + (string.IsNullOrWhiteSpace(job.LastMessage) ? "." : $": {Shorten(job.LastMessage!, 400)}");
@@ -92,7 +92,7 @@ public static partial class RuleEngine
             var running = nowUtc - startedAt;
             if (running.TotalMinutes > limit)
             {
-                problems.Add(new JobProblem(ProblemKind.Overrunning,
+                problems.Add(new JobProblem(ProblemKind.Overrun,
                     $"Running for {Duration(running)} since {Fmt(startedAt)} (limit {Duration(TimeSpan.FromMinutes(limit))})."));
             }
         }
@@ -102,8 +102,8 @@ public static partial class RuleEngine
             return new JobEvaluation(JobStatus.Problem, problems);
         }
 
-        // A job with no problems is Running if active, Unknown if it has never run, otherwise Ok.
-        return new JobEvaluation(job.IsRunning ? JobStatus.Running : job.LastRunUtc is null ? JobStatus.Unknown : JobStatus.Ok,
+        // A job with no problems is Running if active, NeverRun if it has never run, otherwise Ok.
+        return new JobEvaluation(job.IsRunning ? JobStatus.Running : job.LastRunUtc is null ? JobStatus.NeverRun : JobStatus.Ok,
             problems);
     }
 }

@@ -17,10 +17,10 @@ public static partial class RuleEngine
             return false;
         }
 
-        if (job.Source == JobSource.BackupActivity)
+        if (job.Source == JobSource.SqlAgent)
         {
-            // A backup activity reports its own outcome.
-            return job.LastOutcome is RunOutcome.Error or RunOutcome.Canceled;
+            // SQL Agent reports its own outcome.
+            return job.LastOutcome is RunOutcome.Failed or RunOutcome.Canceled;
         }
 
         // A running task's last result is not final, and a task with no result code is not called
@@ -87,7 +87,7 @@ public static partial class RuleEngine
         previous ??= JobTracking.Empty;
         var expected = AdvanceExpected(previous.ExpectedRunUtc, job, nowUtc);
 
-        int? missedNow = job.Source == JobSource.ScheduledTask ? job.MissedRuns : null;
+        int? missedNow = job.Source == JobSource.TaskScheduler ? job.MissedRuns : null;
         var missedNoticed = previous.MissedNoticedUtc;
         // A miss is noticed only when the counter rises between two reads; the first read only
         // records a baseline.

@@ -326,15 +326,15 @@ public sealed class SettingsStore
         stored.Slack = new WebhookChannelSettings { Enabled = incoming.Slack.Enabled, Url = slackUrl };
         stored.Webhook = new WebhookChannelSettings { Enabled = incoming.Webhook.Enabled, Url = webhookUrl };
 
-        // The mail password is merged with clearable false, so a blank entry keeps the stored
-        // password. The webhook URLs pass true and can be cleared.
-        if (Protector.Merge(stored.Email.Password, incoming.Email.Password, clearable: false))
+        // Each secret is kept when its NewValue is null and cleared when it is blank. The mail
+        // password passes isUrl false for the fixed hint; the webhook URLs pass true.
+        if (Protector.Merge(stored.Email.Password, incoming.Email.Password, isUrl: false))
             notes.Add("email password");
-        if (Protector.Merge(stored.Teams.Url, incoming.Teams.Url, clearable: true))
+        if (Protector.Merge(stored.Teams.Url, incoming.Teams.Url, isUrl: true))
             notes.Add("Teams webhook URL");
-        if (Protector.Merge(stored.Slack.Url, incoming.Slack.Url, clearable: true))
+        if (Protector.Merge(stored.Slack.Url, incoming.Slack.Url, isUrl: true))
             notes.Add("Slack webhook URL");
-        if (Protector.Merge(stored.Webhook.Url, incoming.Webhook.Url, clearable: true))
+        if (Protector.Merge(stored.Webhook.Url, incoming.Webhook.Url, isUrl: true))
             notes.Add("webhook URL");
 
         return (notes, passwordCleared);

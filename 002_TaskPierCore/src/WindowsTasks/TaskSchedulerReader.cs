@@ -22,7 +22,7 @@ namespace TaskPier.Core.WindowsTasks {
         /// </summary>
         public IReadOnlyList<RawTask> ReadTasks(string server, bool includeMicrosoft, CancellationToken ct) {
             using TaskService ts = ServerConfig.IsLocalName(server) ? new TaskService()
-                                                                    : new TaskService(server.Trim(), null, null, null, false);
+                                                                    : new TaskService(server.Trim(), null, null, (string?)null, false);
             // Set before RootFolder is read so the walk already sees read-only tasks.
             ts.AllowReadOnlyTasks = true;                               //also list tasks this account may read but not change
             var list = new List<RawTask>();

@@ -54,12 +54,12 @@ namespace TaskPier.Core.WindowsTasks {
             // Running is checked first, so a stale failure code from the previous run never shows
             // while a new one runs.
             if (running || code == TaskResultCodes.Running) return RunOutcome.Running;           //267009: "Currently running" whether or not the task state agrees
-            if (!hasRun || code == TaskResultCodes.NotYetRun) return RunOutcome.NotRun;          //267011: the scheduler says "has not yet run"
+            if (!hasRun || code == TaskResultCodes.NotYetRun) return RunOutcome.NeverRun;          //267011: the scheduler says "has not yet run"
             // The job's own success codes are checked before NeverFailure, so a job can count one
             // of those codes as success.
-            if (successCodes.Contains(code)) return RunOutcome.Success;
-            if (TaskResultCodes.NeverFailure.Contains(code)) return RunOutcome.DidNotRun;        //ready/queued/disabled/no triggers/event trigger/no further runs: never a failure
-            if (code == 267014) return RunOutcome.Terminated;                                    //terminated by the user
+            if (successCodes.Contains(code)) return RunOutcome.Succeeded;
+            if (TaskResultCodes.NeverFailure.Contains(code)) return RunOutcome.NeverRun;        //ready/queued/disabled/no triggers/event trigger/no further runs: never a failure
+            if (code == 267014) return RunOutcome.Canceled;                                    //terminated by the user
             // Anything not recognised, including unknown exit codes, counts as a failure.
             return RunOutcome.Failed;
         }

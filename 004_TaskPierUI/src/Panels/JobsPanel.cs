@@ -1,4 +1,4 @@
-using SGU.Tools.WinFormsKit;
+using SOLMEVIO.Tools.WinFormsKit;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -299,7 +299,7 @@ internal sealed class JobsPanel : UserControl
             // that _selectedKey is null.
             SetCanChange(_canChange);
         }
-        Status?.Invoke($"{jobs.Count} job(s) shown, {jobs.Count(j => j.Status == JobStatus.Failed)} with problems.", false);
+        Status?.Invoke($"{jobs.Count} job(s) shown, {jobs.Count(j => j.Status == JobStatus.Problem)} with problems.", false);
         // Reloading the grid (after every check) fires selection-changed on the restored row,
         // but that fires while the grid is still updating, so the detail pane is not repainted
         // on every check and IsRunning/IsStuck go stale. Re-read the selection once now that
@@ -320,23 +320,23 @@ internal sealed class JobsPanel : UserControl
         var palette = ThemeManager.Palette;
         // Out of service is painted faded whole, its status cell no different from the
         // rest, so the colour the status went for is not overlaid on a job nobody watches.
-        row.DefaultCellStyle.ForeColor = v.Status == JobStatus.OutOfService ? palette.Muted : Color.Empty;
+        row.DefaultCellStyle.ForeColor = v.Status == JobStatus.Ignored ? palette.Muted : Color.Empty;
         // The selected row's text also has to stay faded, otherwise selecting an out-of-service
         // row would show it in full colour.
-        row.DefaultCellStyle.SelectionForeColor = v.Status == JobStatus.OutOfService
+        row.DefaultCellStyle.SelectionForeColor = v.Status == JobStatus.Ignored
             ? Ui.SelectedFore(palette, TextRole.Muted) : Color.Empty;
         // The status cell is painted after the row style is set, so its own colour sits on top for
         // jobs that are still watched.
         Ui.Paint(row.Cells["Status"], Ui.RoleOf(v.Status));
     }
 
-    // red a crash or a run that vanished, green a success, orange an overrun or a
-    // watchdog kill, everything else muted.
+    // red a failure or a run that a newer start replaced, green a success, orange a retry or a
+    // cancel, everything else muted.
     private static TextRole OutcomeRole(RunOutcome o) => o switch
     {
-        RunOutcome.Crashed or RunOutcome.Gone => TextRole.Danger,
+        RunOutcome.Failed or RunOutcome.Unknown => TextRole.Danger,
         RunOutcome.Succeeded => TextRole.Success,
-        RunOutcome.Overran or RunOutcome.WatchdogKilled => TextRole.Warning,
+        RunOutcome.Retry or RunOutcome.Canceled => TextRole.Warning,
         _ => TextRole.Muted,
     };
 

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SGU.Tools.WinFormsKit;
+using SOLMEVIO.Tools.WinFormsKit;
 using TaskPier.Shared;
 
 namespace TaskPier_UI.Panels;
