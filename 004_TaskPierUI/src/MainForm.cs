@@ -82,7 +82,7 @@ internal sealed class MainForm : Form
         _auditPage = Page("Audit log", _audit);
         _licensePage = Page("License", _licensePanel);
         // The About page is added last, after the update objects are known.
-        _tabs.TabPages.AddRange(_jobsPage, _serversPage, _alertsPage, _rulesPage, _auditPage, _licensePage);
+        _tabs.TabPages.AddRange([_jobsPage, _serversPage, _alertsPage, _rulesPage, _auditPage, _licensePage]);
         if (updates != null)
         {
             _about = new AboutPanel(updates, ExeVersion("TaskPier.exe"), ExeVersion("TaskPier_UI.exe"));
@@ -400,9 +400,10 @@ internal sealed class MainForm : Form
             // rather than as a failure.
             return ("Not Installed", TextRole.Info);
         }
-        catch (Exception ex) when (ex is Win32Exception or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is Win32Exception or UnauthorizedAccessException or NotImplementedException)
         {
-            // Access and system errors show their own message as the state text.
+            // Access and system errors, and a platform without service control (Mono), show their
+            // own message as the state text.
             return (ex.Message, TextRole.Info);
         }
     }

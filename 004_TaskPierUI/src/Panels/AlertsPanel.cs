@@ -352,8 +352,8 @@ internal sealed class AlertsPanel : UserControl
                                              From = _from.Text.Trim(),
                                              To = _to.Text.Split(
                                                                  [';', ','],
-                                                                 StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                                                             .ToList()
+                                                                 StringSplitOptions.RemoveEmptyEntries)
+                                                             .Select(t => t.Trim()).Where(t => t.Length > 0).ToList()
                                          };
 
         a.Email = email;

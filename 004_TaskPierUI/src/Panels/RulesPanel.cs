@@ -156,7 +156,7 @@ internal sealed class RulesPanel : UserControl
             // Space/comma/semicolon separated, so a paste from wherever
             // works.
             SuccessCodes = _success.Text.Split(
-                [' ', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
+                [' ', ',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0).ToList(),
             MissedGraceMinutes = (int)_grace.Value,
             OverrunMinutes = (int)_overrun.Value,
             OverrunUseMedian = _median.Checked,

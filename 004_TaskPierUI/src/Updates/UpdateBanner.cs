@@ -282,8 +282,8 @@ internal sealed partial class UpdateBanner : UserControl, IThemed
     /// Matches up to the next whitespace, so trailing punctuation is caught and trimmed by the
     /// caller.
     /// </summary>
-    [GeneratedRegex(@"https?://\S+", RegexOptions.IgnoreCase)]
-    private static partial Regex WebLink();
+    private static readonly Regex WebLinkPattern = new(@"https?://\S+", RegexOptions.IgnoreCase);
+    private static Regex WebLink() => WebLinkPattern;
 
     // -- theme ----------------------------------------------------------------
 
