@@ -81,7 +81,7 @@ internal static class Licensing
         }
         if (!File.Exists(DataPaths.LicenseFile))
         {
-            lock (Gate) { if (_license is null) _status = "No license or trial is active on this computer."; }
+            lock (Gate) { if (_license is null) _status = "No license is installed on this computer."; }
             return IsAllowed;
         }
         var content = await File.ReadAllTextAsync(DataPaths.LicenseFile);

@@ -109,6 +109,10 @@ internal sealed class ServiceClient
             // the caller.
             return new ApiResult<T>(default!, Unreachable(ex));
         }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return new ApiResult<T>(default!, NotSignedIn);
+        }
     }
 
     public async Task<ApiResult<T>> SendAsync<T>(HttpMethod method, string path, object? body)
@@ -128,7 +132,17 @@ internal sealed class ServiceClient
         {
             return new ApiResult<T>(default!, Unreachable(ex));
         }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return new ApiResult<T>(default!, NotSignedIn);
+        }
     }
+
+    /// <summary>
+    /// Windows could not sign the user in at all (the handler's Negotiate step failed before any
+    /// answer): worded as the service's own 401.
+    /// </summary>
+    internal static string NotSignedIn => ErrorText(System.Net.HttpStatusCode.Unauthorized, "", reading: true);
 
     /// <summary>
     /// reading only changes the wording of a 403: view permission versus change permission.

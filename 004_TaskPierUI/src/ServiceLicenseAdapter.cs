@@ -66,6 +66,11 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
             _snapshot = null;
             _unreachable = $"Could not reach the TaskPier service at {BaseUrl} - is it running?";
         }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            _snapshot = null;
+            _unreachable = ServiceClient.NotSignedIn;
+        }
     }
 
     /// <summary>
@@ -255,6 +260,11 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
             // likely fail as well.
             await UpdateAsync();
             return (false, $"Could not reach the TaskPier service at {BaseUrl}: {ex.Message}");
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            await UpdateAsync();
+            return (false, ServiceClient.NotSignedIn);
         }
     }
 
