@@ -64,6 +64,12 @@ public class StateTests
         Assert.Equal(["srv1"], loaded.Servers.Select(s => s.Name));
         Assert.Contains("TaskPier.json.bak", reloaded.LoadError);
         Assert.True(File.Exists(path + ".broken"));
+
+        // Without a readable backup: the defaults, only this computer.
+        File.Delete(reloaded.BackupPath);
+        var fresh = new SettingsStore(path, new SecretProtector());
+        Assert.Equal(["localhost"], fresh.Load().Servers.Select(s => s.Name));
+        Assert.Contains("default settings", fresh.LoadError);
     }
 
     [Fact]

@@ -90,7 +90,7 @@ public static class WebhookUrls
     {
         reason = null;
         if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) || uri.Host.Length == 0)
-            reason = $"The {channel} webhook URL must be a full address starting with https:// (copy it from {channel}).";
+            reason = $"The {channel} webhook URL must be a full web address starting with https:// or http:// (copy it from {channel}).";
         else if (uri.UserInfo.Length > 0)
             reason = $"The {channel} webhook URL must not carry a user name or password.";
         return reason is null;

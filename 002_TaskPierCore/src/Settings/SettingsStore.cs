@@ -65,7 +65,7 @@ public sealed class SettingsStore
             {
                 // A missing file is not an error: it gives defaults with no LoadError, and the
                 // first save creates the file without a backup.
-                _current = new TaskPierSettings();
+                _current = new TaskPierSettings { Servers = [ServerConfig.Local()] };
                 return TaskPierJson.Clone(_current);
             }
             try
@@ -104,7 +104,7 @@ public sealed class SettingsStore
                 }
                 catch (Exception bex) when (bex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException)
                 {
-                    _current = new TaskPierSettings();
+                    _current = new TaskPierSettings { Servers = [ServerConfig.Local()] };
                     LoadError = $"The settings file could not be read ({ex.Message}); TaskPier started with default settings (only this computer, no alerts) and kept " +
                                 $"the file as {found}.broken. Enter the settings again and save them.";
                 }
