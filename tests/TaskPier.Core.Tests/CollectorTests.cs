@@ -22,7 +22,7 @@ public class CollectorTests
     static (PollEngine Engine, TaskPierStore Store, SettingsStore Settings, AlertManager Alerts) Build(TempFolder dir)
     {
         Environment.SetEnvironmentVariable("TASKPIER_TASKS_ROOT", Sample());
-        Environment.SetEnvironmentVariable("TASKPIER_DPAPI_KEY", dir.File("dpapi.key"));
+        Environment.SetEnvironmentVariable("TASKPIER_DPAPI_KEY", Path.Combine(Path.GetTempPath(), "taskpier-test-dpapi.key"));
         var protector = new SecretProtector();
         var settings = new SettingsStore(dir.File("TaskPier.json"), protector);
         settings.Load();
