@@ -19,7 +19,7 @@ public class CollectorTests
         return Path.Combine(dir, "stubs", "TaskScheduler", "sample");
     }
 
-    static (PollEngine Engine, TaskPierStore Store, SettingsStore Settings, AlertManager Alerts) Build(TempFolder dir)
+    static (PollEngine Engine, TaskPierStore Store, SettingsStore Settings, AlertManager Alerts) Build(TempFolder dir, int? limit = null)
     {
         Environment.SetEnvironmentVariable("TASKPIER_TASKS_ROOT", Sample());
         Environment.SetEnvironmentVariable("TASKPIER_DPAPI_KEY", Path.Combine(Path.GetTempPath(), "taskpier-test-dpapi.key"));
@@ -38,7 +38,7 @@ public class CollectorTests
         });
         var alerts = new AlertManager(store, dispatcher);
         var engine = new PollEngine(settings, store, new TaskSchedulerReader(), new SqlAgentReader(), new ServerTimeZoneReader(),
-            alerts, SystemClock.Instance, () => true) { Health = new HealthAlerter(store, dispatcher, SystemClock.Instance), ZoneWait = TimeSpan.FromSeconds(1) };
+            alerts, SystemClock.Instance, () => true) { Health = new HealthAlerter(store, dispatcher, SystemClock.Instance), ZoneWait = TimeSpan.FromSeconds(1), ServerLimit = () => limit };
         return (engine, store, settings, alerts);
     }
 
@@ -47,10 +47,10 @@ public class CollectorTests
     {
         using var dir = new TempFolder();
         using var hook = new HookListener();
-        var (engine, store, settings, alerts) = Build(dir);
+        var (engine, store, settings, alerts) = Build(dir, limit: 2);
         settings.Update(s =>
         {
-            s.Servers = [new ServerConfig { Name = "localhost", IncludeMicrosoftTasks = true }, new ServerConfig { Name = "gone" }];
+            s.Servers = [new ServerConfig { Name = "localhost", IncludeMicrosoftTasks = true }, new ServerConfig { Name = "gone" }, new ServerConfig { Name = "extra" }];
             s.Rules = new RuleSettings { SuccessCodes = ["0"], MissedGraceMinutes = 15, OverrunMinutes = 60, UnreachableAfterPolls = 1 };
             s.Overrides = [new JobOverride { JobKey = JobKeys.For("localhost", JobSource.TaskScheduler, null, @"\Microsoft\Windows\Defrag"), Ignore = true }];
             return null;
@@ -60,7 +60,7 @@ public class CollectorTests
         var report = await engine.PollOnceAsync(CancellationToken.None);
         await alerts.WaitForDeliveryAsync(CancellationToken.None);
 
-        Assert.Equal((2, 1, 6), (report!.Sources, report.SourcesFailed, report.Jobs));
+        Assert.Equal((2, 1, 6, 1), (report!.Sources, report.SourcesFailed, report.Jobs, report.SourcesNotChecked));
         var status = store.GetJobs().ToDictionary(j => j.Job.JobId, j => (j.Status, Kinds: string.Join(",", j.Problems.Select(p => p.Kind))));
         Assert.Equal((JobStatus.Ok, ""), status[@"\Backup"]);
         Assert.Equal((JobStatus.Problem, "Failed"), status[@"\Export"]);
@@ -71,22 +71,29 @@ public class CollectorTests
         Assert.Equal(RunOutcome.Running, Assert.Single(store.GetRuns(JobKeys.For("localhost", JobSource.TaskScheduler, null, @"\Reports\Rebuild"), 10)).Outcome);
         Assert.True(store.GetSources(settings.Snapshot().Rules).Single(s => s.Server == "gone").Down);
 
-        var sent = Assert.Single(hook.Bodies);
-        Assert.Contains("TaskPier: 4 problems", sent);
+        // The job problems in one message, and the plan that leaves "extra" out in another.
+        Assert.Equal(2, hook.Bodies.Count);
+        Assert.Contains(hook.Bodies, b => b.Contains("TaskPier: 4 problems"));
+        Assert.Contains(hook.Bodies, b => b.Contains("TaskPier is watching only 2 of 3 servers: plan limit"));
         Assert.True(store.GetAlertStates()[JobKeys.For("localhost", JobSource.TaskScheduler, null, @"\Export")].Notified);
 
-        // A removed server is pruned with its jobs; nothing new to tell about the rest.
+        // A removed server is pruned with its jobs and the plan fits again and says so; the job
+        // problems already told are not told again, only "extra", now read and not answering.
         settings.Update(s => { s.Servers.RemoveAll(x => x.Name == "gone"); return null; });
         var second = await engine.PollOnceAsync(CancellationToken.None);
-        Assert.Equal(0, second!.AlertItems);
+        await alerts.WaitForDeliveryAsync(CancellationToken.None);
+        Assert.Equal((1, 0), (second!.AlertItems, second.SourcesNotChecked));
         Assert.DoesNotContain(store.GetSources(), s => s.Server == "gone");
+        Assert.Contains(hook.Bodies, b => b.Contains("TaskPier is watching all servers again"));
+        Assert.Contains(hook.Bodies, b => b.Contains("TaskPier: Problem - Task Scheduler on extra"));
     }
 
     [Fact]
     public async Task Test_connection_words_each_source_and_stores_nothing()
     {
         using var dir = new TempFolder();
-        var (engine, store, _, _) = Build(dir);
+        var (engine, store, settings, _) = Build(dir);
+        settings.Update(s => { s.Poll.SqlConnectTimeoutSeconds = 3; return null; });
 
         var local = await engine.TestServerAsync(new ServerConfig { Name = "localhost" }, CancellationToken.None);
         Assert.True(local.Ok);
