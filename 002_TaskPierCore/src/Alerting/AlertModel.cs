@@ -91,11 +91,9 @@ public sealed class AlertSendException : Exception
     public AlertSendException(AlertChannel channel, string message, bool transient)
         : base($"{channel}: {message}")
     {
-        Channel = channel;
         Transient = transient;
     }
 
-    public AlertChannel Channel { get; }
     /// <summary>Worth another try (AlertDispatcher retries it).</summary>
     public bool Transient { get; }
 }
