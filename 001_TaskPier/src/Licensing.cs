@@ -85,7 +85,7 @@ internal static class Licensing
             return IsAllowed;
         }
         var content = await File.ReadAllTextAsync(DataPaths.LicenseFile);
-        Apply(await AppLicenseCore.RecheckAsync(LicenseInfo.ProductKey, content, Computer));
+        Apply(await AppLicenseCore.RecheckAsync(LicenseInfo.ProductKey, content, Computer), recheck: true);
         return IsAllowed;
     }
 
@@ -98,9 +98,10 @@ internal static class Licensing
     public static async Task<(bool ok, string? error)> StartTrialAsync(string? email)
         => Apply(await AppLicenseCore.StartTrialAsync(LicenseInfo.ProductKey, email ?? "", Computer, LicenseInfo.TrialDays));
 
-    /// <summary>Takes the licence server's answer: an accepted licence is kept in the licence file; a
-    /// refusal leaves no licence and says why.</summary>
-    private static (bool ok, string? error) Apply(LicenseAnswer answer)
+    /// <summary>Takes the licence server's answer: an accepted licence is kept in the licence file. A
+    /// refused re-check leaves no licence; a refused user action leaves a licence in force as it was.
+    /// Either way the refusal says why.</summary>
+    internal static (bool ok, string? error) Apply(LicenseAnswer answer, bool recheck = false)
     {
         if (answer.Accepted && answer.License is { } license)
         {
@@ -115,8 +116,8 @@ internal static class Licensing
         var reason = answer.Reason ?? "The licensing server refused.";
         lock (Gate)
         {
-            _license = null;
-            _status = reason;
+            if (recheck) _license = null;
+            if (!IsAllowed) _status = reason;
         }
         return (false, reason);
     }

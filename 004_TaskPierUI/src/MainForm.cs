@@ -440,8 +440,8 @@ internal sealed class MainForm : Form
         _about?.RefreshState();
     }
 
-    /// <summary>The folder this process runs from.</summary>
-    private static string InstallFolder => Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+    /// <summary>The folder that holds the tray app, on Windows and under Mono.</summary>
+    private static string InstallFolder => AppContext.BaseDirectory;
 
     /// <summary>
     /// The file version of an exe in the install folder, for the "Svc"/"UI" versions in the header;

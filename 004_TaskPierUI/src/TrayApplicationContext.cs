@@ -47,8 +47,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private void Open(string tab)
     {
         if (_window is null || _window.IsDisposed) _window = new MainForm(_client, _updates);
-        _window.ShowTab(tab);
         _window.Show();
+        _window.ShowTab(tab);
         if (_window.WindowState == FormWindowState.Minimized) _window.WindowState = FormWindowState.Normal;
         _window.Activate();
     }

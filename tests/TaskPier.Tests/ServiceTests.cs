@@ -84,8 +84,9 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task A_refused_activation_leaves_monitoring_off_with_the_reason()
+    public async Task A_refused_activation_says_why_and_keeps_a_licence_in_force_until_the_recheck()
     {
+        DataPaths.Root = Directory.CreateTempSubdirectory("taskpier-key-").FullName;
         var (ok, error) = await Licensing.ActivateAsync("AAAA-BBBB-CCCC", "ann@corp.example");
         Assert.False(ok);
         Assert.False(Licensing.IsAllowed);
@@ -94,6 +95,18 @@ public class ServiceTests
         Assert.Equal(error, snapshot.Text);
         Assert.Equal("NotLicensed", snapshot.State);
         Assert.Equal((PlanKind.NotLicensed, ServerPlan.SmallestPlan), Licensing.Plan());
+
+        // As after an accepted answer; the stand-in server accepts nothing.
+        var license = new SOLMEVIO.Tools.AppLicense("Ann", null, "Standard", false, DateTime.UtcNow, null,
+            Environment.MachineName, new Dictionary<string, string>());
+        Assert.True(Licensing.Apply(new SOLMEVIO.Tools.LicenseAnswer(true, null, license, "signed")).ok);
+        var (_, importError) = await Licensing.ImportLicenseAsync("not a licence");
+        Assert.NotNull(importError);
+        Assert.True(Licensing.IsAllowed);
+        Assert.Equal("Licensed", Licensing.Snapshot().State);
+
+        Assert.False(await Licensing.EnsureLicensedAsync());
+        Assert.Equal("NotLicensed", Licensing.Snapshot().State);
     }
 
     [Fact]
