@@ -45,6 +45,8 @@ public class RuleTests
 
         // A code the scheduler uses for "has not run yet" is never a failure.
         Assert.Equal(JobStatus.Ok, Judge(Task(j => j.LastResultCode = TaskResultCodes.NotYetRun)).Status);
+        // A run the scheduler attempted but held back by the task's own conditions is worded as such.
+        Assert.Contains("conditions", TaskResultCodes.Describe(0x80041324));
     }
 
     [Fact]

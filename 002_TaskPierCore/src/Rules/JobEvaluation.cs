@@ -77,7 +77,7 @@ public static partial class RuleEngine
             problems.Add(new JobProblem(ProblemKind.Missed,
                 $"Expected to run at {Fmt(since)} but has not run since {(job.LastRunUtc is null ? "it was created" : Fmt(job.LastRunUtc))}."));
         }
-        else if (input.Tracking.MissedNoticedUtc is { } noticed)
+        else if (!job.IsRunning && input.Tracking.MissedNoticedUtc is { } noticed)
         {
             // Task Scheduler counted a missed run, and the job has not run since it was noticed.
             problems.Add(new JobProblem(ProblemKind.Missed,

@@ -78,7 +78,7 @@ public static class AccessPolicy
     }
 
     /// <summary>The distinct SIDs of <paramref name="user"/>'s authenticated Windows identity: its user
-    /// SID, its group SIDs and the values of its deny-only SID claims.</summary>
+    /// SID and its group SIDs, without the SIDs of its deny-only SID claims.</summary>
     public static HashSet<SecurityIdentifier> SidsOf(ClaimsPrincipal? user)
     {
         var sids = new HashSet<SecurityIdentifier>();
@@ -107,12 +107,13 @@ public static class AccessPolicy
             }
         }
 
-        // Deny-only SIDs are included so that the set reflects every SID the token carries.
+        // A deny-only SID only ever denies access, so it grants no membership: e.g. the
+        // Administrators SID of a non-elevated administrator's token is kept out of the set.
         foreach (var claim in identity.Claims.Where(c => c.Type == ClaimTypes.DenyOnlySid))
         {
             try
             {
-                sids.Add(new SecurityIdentifier(claim.Value));
+                sids.Remove(new SecurityIdentifier(claim.Value));
             }
             catch (ArgumentException)
             {
@@ -120,8 +121,7 @@ public static class AccessPolicy
             }
         }
 
-        // A HashSet drops duplicates, e.g. a group that appears both as a group and as a deny-only
-        // claim.
+        // A HashSet drops duplicates.
         return sids;
     }
 

@@ -21,6 +21,9 @@ public sealed class SettingsStore
     // a save replaces the backup, and that must never happen while the only readable copy is the broken file.
     private bool _mainBroken;
 
+    // True when the broken file could not be copied aside at load, so the next save moves it aside instead.
+    private bool _brokenNotKept;
+
     /// <summary>
     /// No file is touched until Load is called; until then the settings are the defaults.
     /// </summary>
@@ -60,7 +63,7 @@ public sealed class SettingsStore
             // Both flags are reset first, so a reload after the file was repaired by hand clears
             // an earlier failure.
             LoadError = null;
-            _mainBroken = false;
+            _mainBroken = _brokenNotKept = false;
             if (!File.Exists(FilePath))
             {
                 // A missing file is not an error: it gives defaults with no LoadError, and the
@@ -82,13 +85,15 @@ public sealed class SettingsStore
                 var found = Path.GetFileName(FilePath);
                 try
                 {
-                    // A failure to keep this copy is ignored on purpose, so recovery from the
-                    // backup still goes ahead.
+                    // A failure to keep this copy does not stop the recovery from the backup; the
+                    // next save moves the broken file aside instead.
                     File.Copy(FilePath, FilePath + ".broken", overwrite: true);
                 }
                 catch (Exception catchEx) when (catchEx is IOException or UnauthorizedAccessException)
                 {
+                    _brokenNotKept = true;
                 }
+                var kept = _brokenNotKept ? $"keeps the broken file as {found}.broken when the settings are next saved" : $"kept the broken file as {found}.broken";
 
                 // The previous save's copy is the nearest thing to what the settings were.
                 try
@@ -99,14 +104,14 @@ public sealed class SettingsStore
                         throw new FileNotFoundException("no backup", BackupPath);
                     _current = Read(BackupPath);
                     LoadError = $"The settings file could not be read ({ex.Message}). TaskPier uses the copy saved before the last change " +
-                                $"({found}.bak, {File.GetLastWriteTime(BackupPath):yyyy-MM-dd HH:mm}) and kept the broken file as {found}.broken. " +
+                                $"({found}.bak, {File.GetLastWriteTime(BackupPath):yyyy-MM-dd HH:mm}) and {kept}. " +
                                 "Check the settings and save them to repair the file.";
                 }
                 catch (Exception bex) when (bex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException)
                 {
                     _current = new TaskPierSettings { Servers = [ServerConfig.Local()] };
-                    LoadError = $"The settings file could not be read ({ex.Message}); TaskPier started with default settings (only this computer, no alerts) and kept " +
-                                $"the file as {found}.broken. Enter the settings again and save them.";
+                    LoadError = $"The settings file could not be read ({ex.Message}); TaskPier started with default settings (only this computer, no alerts) and {kept}. " +
+                                "Enter the settings again and save them.";
                 }
                 // This is logged on both branches, and it is the message the administrator also
                 // sees through LoadError.
@@ -368,6 +373,13 @@ public sealed class SettingsStore
             // File.Replace needs an existing destination, which is why the move in the other
             // branch handles the first save.
             File.Replace(temporary, FilePath, BackupPath, ignoreMetadataErrors: true);
+        }
+        else if (_brokenNotKept && File.Exists(FilePath))
+        {
+            // The broken file was not copied aside at load: it becomes the .broken copy now, or
+            // the save fails and the file stays.
+            File.Replace(temporary, FilePath, FilePath + ".broken", ignoreMetadataErrors: true);
+            _mainBroken = _brokenNotKept = false;
         }
         else
         {

@@ -417,14 +417,15 @@ internal sealed class ServersPanel : UserControl
         // The service gets a copy, so nothing edited during the await can change the server being
         // tested.
         ServerConfig server = TaskPierJson.Clone(_servers[_shown]);
+        ServerConfig tested = _servers[_shown];
         _test.Text = "Testing " + server.Name + " with the service's account...";
         _testButton.Enabled = false;
         try
         {
             ApiResult<TestResult> result = await _client.TestServerAsync(server);
-            // The panel can be disposed while the call is awaited, so no control is touched after
-            // that.
-            if (IsDisposed)
+            // The panel can be disposed, or another server shown, while the call is awaited; then
+            // the result belongs to no box that is shown.
+            if (IsDisposed || _shown < 0 || _shown >= _servers.Count || _servers[_shown] != tested)
             {
                 return;
             }

@@ -108,8 +108,10 @@ internal sealed partial class UpdateBanner : UserControl, IThemed
         // The notice is one console line, which can run past the window, so it wraps.
         Control text = NoticeText(_updates.NewVersionText);
         // The bold font is built from the banner's font, so it follows a theme or DPI font change
-        // only when the notices are refreshed.
-        text.Font = new Font(Font, FontStyle.Bold);
+        // only when the notices are refreshed; it is released with its row.
+        Font bold = new(Font, FontStyle.Bold);
+        text.Font = bold;
+        text.Disposed += (_, _) => bold.Dispose();
 
         return Row(text, null, actions);
     }
