@@ -136,7 +136,7 @@ public sealed class RuleSettings
     public List<string> SuccessCodes { get; set; } = new();
     /// <summary>Grace past the scheduled next-run time before "missed".</summary>
     public int MissedGraceMinutes { get; set; }
-    /// <summary>Running job over this many minutes = "overrun". 0 disables. Most real nightly
+    /// <summary>Running job over this many minutes = "overrun"; never below 1. Most real nightly
     /// jobs run for hours, so a flat floor would be noise.</summary>
     public int OverrunMinutes { get; set; }
     /// <summary>Measure each job against its OWN recent expected duration (completed-run median ×
