@@ -74,11 +74,11 @@ try
 
     var builder = WebApplication.CreateBuilder(options);
 
-    builder.Host.UseWindowsService(o => o.ServiceName = "TaskPier");
+    builder.Host.UseWindowsService(o => o.ServiceName = ServiceDefaults.ServiceName);
     builder.Host.UseSerilog();
 
     // Loopback only: the dashboard is reached on this machine.
-    builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 56010));
+    builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, ServiceDefaults.ApiPort));
 
     // Enums travel as their names rather than numbers in API JSON.
     builder.Services.ConfigureHttpJsonOptions(o =>
@@ -89,9 +89,9 @@ try
     {
         // Any endpoint without its own policy still requires a signed-in Windows user.
         o.FallbackPolicy = new AuthorizationPolicyBuilder().RequireAuthenticatedUser().Build();
-        o.AddPolicy("TaskPier.Read", p => p.RequireAuthenticatedUser().AddRequirements(new AccessRequirement(AccessLevel.Read)));
-        o.AddPolicy("TaskPier.Change", p => p.RequireAuthenticatedUser().AddRequirements(new AccessRequirement(AccessLevel.Change)));
-        o.AddPolicy("TaskPier.Servers", p => p.RequireAuthenticatedUser().AddRequirements(new ServersRequirement()));
+        o.AddPolicy(Policies.Read, p => p.RequireAuthenticatedUser().AddRequirements(new AccessRequirement(AccessLevel.Read)));
+        o.AddPolicy(Policies.Change, p => p.RequireAuthenticatedUser().AddRequirements(new AccessRequirement(AccessLevel.Change)));
+        o.AddPolicy(Policies.Servers, p => p.RequireAuthenticatedUser().AddRequirements(new ServersRequirement()));
     });
     builder.Services.AddSingleton<LocalGroups>();
     builder.Services.AddSingleton<IAuthorizationHandler, AccessHandler>();

@@ -390,7 +390,7 @@ internal sealed class MainForm : Form
         try
         {
             // The ServiceController is disposed after the single status read.
-            using var service = new ServiceController("TaskPier");
+            using var service = new ServiceController(ServiceDefaults.ServiceName);
             var status = service.Status;
             return (status.ToString(), status == ServiceControllerStatus.Running ? TextRole.Success : TextRole.Danger);
         }

@@ -40,7 +40,7 @@ internal sealed class ServiceClient
         {
             BaseAddress = new Uri(ServiceDefaults.ApiBaseUrl + "/"),
             Timeout = TimeSpan.FromSeconds(100),
-            DefaultRequestHeaders = { { "X-TaskPier", "1" } },
+            DefaultRequestHeaders = { { ServiceDefaults.ClientHeader, "1" } },
         };
     }
 
@@ -51,44 +51,44 @@ internal sealed class ServiceClient
     /// The service's base URL, without a trailing slash.
     public string BaseUrl => (_http.BaseAddress?.ToString() ?? ServiceDefaults.ApiBaseUrl).TrimEnd('/');
 
-    public Task<ApiResult<ServiceSummary>> SummaryAsync() => GetAsync<ServiceSummary>("/api/summary");
-    public Task<ApiResult<MeInfo>> MeAsync() => GetAsync<MeInfo>("/api/me");
-    public Task<ApiResult<TaskPierSettings>> SettingsAsync() => GetAsync<TaskPierSettings>("/api/settings");
-    public Task<ApiResult<List<SourceStatus>>> SourcesAsync() => GetAsync<List<SourceStatus>>("/api/servers/status");
+    public Task<ApiResult<ServiceSummary>> SummaryAsync() => GetAsync<ServiceSummary>(ApiRoutes.Summary);
+    public Task<ApiResult<MeInfo>> MeAsync() => GetAsync<MeInfo>(ApiRoutes.Me);
+    public Task<ApiResult<TaskPierSettings>> SettingsAsync() => GetAsync<TaskPierSettings>(ApiRoutes.Settings);
+    public Task<ApiResult<List<SourceStatus>>> SourcesAsync() => GetAsync<List<SourceStatus>>(ApiRoutes.ServerStatus);
     public Task<ApiResult<List<AuditEntry>>> AuditAsync(int limit = 500)
-        => GetAsync<List<AuditEntry>>($"/api/audit?limit={limit}");
+        => GetAsync<List<AuditEntry>>($"{ApiRoutes.Audit}?limit={limit}");
 
     /// <summary>The job list, already filtered and sorted for display.</summary>
     public Task<ApiResult<List<JobView>>> JobsAsync(bool problemsOnly, string? server, string? source, string? text)
-        => GetAsync<List<JobView>>($"/api/jobs?problemsOnly={(problemsOnly ? "true" : "false")}"
+        => GetAsync<List<JobView>>($"{ApiRoutes.Jobs}?problemsOnly={(problemsOnly ? "true" : "false")}"
             + $"&server={Uri.EscapeDataString(server ?? "")}&source={Uri.EscapeDataString(source ?? "")}"
             + $"&text={Uri.EscapeDataString(text ?? "")}");
 
     public Task<ApiResult<List<RunRecord>>> HistoryAsync(string jobKey, int limit = 100)
-        => GetAsync<List<RunRecord>>($"/api/jobs/history?key={Uri.EscapeDataString(jobKey)}&limit={limit}");
+        => GetAsync<List<RunRecord>>($"{ApiRoutes.JobHistory}?key={Uri.EscapeDataString(jobKey)}&limit={limit}");
 
     public Task<ApiResult<TaskPierSettings>> SaveServersAsync(List<ServerConfig> servers)
-        => SendAsync<TaskPierSettings>(HttpMethod.Put, "/api/settings/servers", servers);
+        => SendAsync<TaskPierSettings>(HttpMethod.Put, ApiRoutes.SettingsServers, servers);
 
     public Task<ApiResult<TaskPierSettings>> SaveRulesAsync(RulesUpdate rules)
-        => SendAsync<TaskPierSettings>(HttpMethod.Put, "/api/settings/rules", rules);
+        => SendAsync<TaskPierSettings>(HttpMethod.Put, ApiRoutes.SettingsRules, rules);
 
     public Task<ApiResult<TaskPierSettings>> SaveAlertsAsync(AlertSettings alerts)
-        => SendAsync<TaskPierSettings>(HttpMethod.Put, "/api/settings/alerts", alerts);
+        => SendAsync<TaskPierSettings>(HttpMethod.Put, ApiRoutes.SettingsAlerts, alerts);
 
     public Task<ApiResult<JobOverride>> SaveOverrideAsync(JobOverride ov)
-        => SendAsync<JobOverride>(HttpMethod.Put, "/api/jobs/override", ov);
+        => SendAsync<JobOverride>(HttpMethod.Put, ApiRoutes.JobOverride, ov);
 
     public Task<ApiResult<TestResult>> TestServerAsync(ServerConfig server)
-        => SendAsync<TestResult>(HttpMethod.Post, "/api/servers/test", server);
+        => SendAsync<TestResult>(HttpMethod.Post, ApiRoutes.ServerTest, server);
 
     public Task<ApiResult<TestResult>> TestAlertAsync(AlertTestRequest req)
-        => SendAsync<TestResult>(HttpMethod.Post, "/api/alerts/test", req);
+        => SendAsync<TestResult>(HttpMethod.Post, ApiRoutes.AlertTest, req);
 
     /// <summary>Return an error message, or null when the service accepted the request.</summary>
     public async Task<string?> PollNowAsync()
     {
-        var r = await SendAsync<object>(HttpMethod.Post, "/api/poll", new PollRequest());
+        var r = await SendAsync<object>(HttpMethod.Post, ApiRoutes.PollNow, new PollRequest());
         return r.Error;
     }
 

@@ -29,10 +29,10 @@ static class Endpoints
     {
         // Gesundheit: absichtlich ohne Authentifizierung — für Uptime- und
         // Blackbox-Prüfungen.
-        app.MapGet("/api/health", () => Results.Ok(new { service = Environment.MachineName, version = Version })).AllowAnonymous();
+        app.MapGet(ApiRoutes.Health, () => Results.Ok(new { service = Environment.MachineName, version = Version })).AllowAnonymous();
 
         // Wer bin ich? Konto und besessene Stufe des angemeldeten Benutzers.
-        app.MapGet("/api/me", (HttpContext ctx, LocalGroups groups) =>
+        app.MapGet(ApiRoutes.Me, (HttpContext ctx, LocalGroups groups) =>
         {
             // The server-change right depends only on the user's SIDs, not on the level from the
             // local groups, so an account can hold it without being an operator.
@@ -50,7 +50,7 @@ static class Endpoints
         });
 
         // Zusammenfassung: die Gesamtlage, die Oberseite, Symbolleiste und Tray teilen.
-        app.MapGet("/api/summary", (TaskPierStore store, SettingsStore settings,
+        app.MapGet(ApiRoutes.Summary, (TaskPierStore store, SettingsStore settings,
             PollEngine engine, PollWorker worker, ServiceProblems problems) =>
         {
             // The licence state and settings are each read once here so that every figure in the
@@ -72,10 +72,10 @@ static class Endpoints
                 store.GetJobs(), ServerPlan.WithNotChecked(store.GetSources(snapshot.Rules), coverage),
                 licensed, Licensing.StatusText(),
                 engine.LastPollUtc, worker.NextPollUtc, engine.IsPolling, Version, issues, plan, coverage));
-        }).RequireAuthorization("TaskPier.Read");
+        }).RequireAuthorization(Policies.Read);
 
         // Bestand mit Filtern und Freitext.
-        app.MapGet("/api/jobs", (HttpContext ctx, LocalGroups groups, TaskPierStore store, SettingsStore settings,
+        app.MapGet(ApiRoutes.Jobs, (HttpContext ctx, LocalGroups groups, TaskPierStore store, SettingsStore settings,
             bool? problemsOnly, string? server, string? source, string? text) =>
         {
             // The level is evaluated per request because command lines are shown only to levels
@@ -84,31 +84,31 @@ static class Endpoints
             var snapshot = settings.Snapshot();
             return Results.Ok(JobQuery.Views(store.GetJobs(), snapshot.Overrides,
                 problemsOnly == true, server, source, text, AccessPolicy.SeesCommandLines(level), Licensing.IsAllowed, PlanFor(snapshot).Coverage));
-        }).RequireAuthorization("TaskPier.Read");
+        }).RequireAuthorization(Policies.Read);
 
         // Verlauf eines Jobs — für das Detailfenster.
-        app.MapGet("/api/jobs/history", (TaskPierStore store, string key, int? limit) =>
+        app.MapGet(ApiRoutes.JobHistory, (TaskPierStore store, string key, int? limit) =>
             Results.Ok(store.GetRuns(key, limit ?? 100)))
-            .RequireAuthorization("TaskPier.Read");
+            .RequireAuthorization(Policies.Read);
 
         // Einstellungen ohne Geheimnisse.
-        app.MapGet("/api/settings", (SettingsStore settings) => Results.Ok(settings.ForApi()))
-            .RequireAuthorization("TaskPier.Read");
+        app.MapGet(ApiRoutes.Settings, (SettingsStore settings) => Results.Ok(settings.ForApi()))
+            .RequireAuthorization(Policies.Read);
 
         // Server und ihr Ergebnis aus der letzten Abfrage, zum Aufklappen.
-        app.MapGet("/api/servers/status", (TaskPierStore store, SettingsStore settings) =>
+        app.MapGet(ApiRoutes.ServerStatus, (TaskPierStore store, SettingsStore settings) =>
         {
             var snapshot = settings.Snapshot();
             return Results.Ok(ServerPlan.WithNotChecked(store.GetSources(snapshot.Rules), PlanFor(snapshot).Coverage));
-        }).RequireAuthorization("TaskPier.Read");
+        }).RequireAuthorization(Policies.Read);
 
         // Wer hat was wann verändert — die Herkunft für Revision.
-        app.MapGet("/api/audit", (TaskPierStore store, int? limit) =>
+        app.MapGet(ApiRoutes.Audit, (TaskPierStore store, int? limit) =>
             Results.Ok(store.GetAudit(limit ?? 200)))
-            .RequireAuthorization("TaskPier.Read");
+            .RequireAuthorization(Policies.Read);
 
         // Aktualisieren: holt sofort erneut, nimmt den Rhythmus nicht aus der Hand.
-        app.MapPost("/api/poll", (PollTrigger trigger) =>
+        app.MapPost(ApiRoutes.PollNow, (PollTrigger trigger) =>
         {
             // TryRequestByUser refuses a check that comes too soon after the last one started by a
             // user; the wait is rounded up and never shown below 1 s, so 0.2 s left reads "try
@@ -117,10 +117,10 @@ static class Endpoints
                 return Results.Json(new ApiError($"A check was started a moment ago; try again in {Math.Max(1, (int)Math.Ceiling(wait.TotalSeconds))} s."), statusCode: 429);
             return Results.Accepted();
         })
-            .RequireAuthorization("TaskPier.Change");
+            .RequireAuthorization(Policies.Change);
 
         // Serverliste — über dem Lizenzumfang abgelehnt; eine echte Änderung stößt eine Prüfung an.
-        app.MapPut("/api/settings/servers", (HttpContext ctx, List<ServerConfig> servers,
+        app.MapPut(ApiRoutes.SettingsServers, (HttpContext ctx, List<ServerConfig> servers,
             SettingsStore settings, TaskPierStore store, PollTrigger trigger) =>
         {
             var before = settings.Snapshot().Servers;
@@ -135,10 +135,10 @@ static class Endpoints
             if (Audit(ctx, store, "Servers changed", AuditDiff.Servers(before, result.Saved.Servers)))
                 trigger.Request();
             return Results.Ok(settings.ForApi());
-        }).RequireAuthorization("TaskPier.Servers");
+        }).RequireAuthorization(Policies.Servers);
 
         // Prüfzeiten und Betriebsfenster.
-        app.MapPut("/api/settings/rules", (HttpContext ctx, RulesUpdate update,
+        app.MapPut(ApiRoutes.SettingsRules, (HttpContext ctx, RulesUpdate update,
             SettingsStore settings, TaskPierStore store, PollTrigger trigger) =>
         {
             var current = settings.Snapshot();
@@ -150,10 +150,10 @@ static class Endpoints
             if (Audit(ctx, store, "Rules changed", AuditDiff.Rules(current.Poll, current.Rules, result.Poll, result.Rules)))
                 trigger.Request();
             return Results.Ok(settings.ForApi());
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Benachrichtigungen.
-        app.MapPut("/api/settings/alerts", (HttpContext ctx, AlertSettings incoming,
+        app.MapPut(ApiRoutes.SettingsAlerts, (HttpContext ctx, AlertSettings incoming,
             SettingsStore settings, TaskPierStore store) =>
         {
             var before = settings.Snapshot().Alerts;
@@ -163,10 +163,10 @@ static class Endpoints
             // kommen nicht in die Prüfspur.
             Audit(ctx, store, "Alerts changed", AuditDiff.Alerts(before, result.Saved.Alerts, result.SecretsChanged));
             return Results.Ok(settings.ForApi());
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Abweichung eines Jobs; eine echte Änderung stößt eine Prüfung an.
-        app.MapPut("/api/jobs/override", (HttpContext ctx, JobOverride ov, SettingsStore settings, TaskPierStore store, PollTrigger trigger) =>
+        app.MapPut(ApiRoutes.JobOverride, (HttpContext ctx, JobOverride ov, SettingsStore settings, TaskPierStore store, PollTrigger trigger) =>
         {
             if (string.IsNullOrWhiteSpace(ov?.JobKey)) return Results.BadRequest(new ApiError("Which job? The job key is missing."));
             // The `is < 1 or > 10080` pattern does not match null, so leaving the value empty
@@ -193,11 +193,11 @@ static class Endpoints
             // diff) starts a check so the new limits take effect at once.
             if (Audit(ctx, store, "Job override", AuditDiff.Override(before, ov))) trigger.Request();
             return Results.Ok(ov);
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Test eines nicht gespeicherten Servers: baut denselben Abruf wie die
         // Prüfung; eine unerreichbare Liste ist ein Ergebnis, kein Ausfall der Anfrage.
-        app.MapPost("/api/servers/test", async (HttpContext ctx, ServerConfig server,
+        app.MapPost(ApiRoutes.ServerTest, async (HttpContext ctx, ServerConfig server,
             PollEngine engine, TaskPierStore store, CancellationToken ct) =>
         {
             // The unsaved server is wrapped in its own settings so it goes through the same
@@ -211,11 +211,11 @@ static class Endpoints
             // Vermerkt, welcher Server getestet wurde — nicht, ob der Test gelang.
             Audit(ctx, store, "Connection test", candidate.Servers[0].Name ?? "");
             return Results.Ok(await engine.TestServerAsync(candidate.Servers[0], ct));
-        }).RequireAuthorization("TaskPier.Servers");
+        }).RequireAuthorization(Policies.Servers);
 
         // Alarm-Test über den AlertDispatcher des Dienstes. Mit mitgeschickten
         // Einstellungen wird ausprobiert, was noch nicht gespeichert ist.
-        app.MapPost("/api/alerts/test", async (HttpContext ctx, AlertTestRequest req,
+        app.MapPost(ApiRoutes.AlertTest, async (HttpContext ctx, AlertTestRequest req,
             SettingsStore settings, Core.Alerting.AlertDispatcher dispatcher, TaskPierStore store, CancellationToken ct) =>
         {
             var (alerts, error) = settings.AlertsForTest(req.Settings);
@@ -225,14 +225,14 @@ static class Endpoints
             // the user who asks for it.
             Audit(ctx, store, "Test alert", req.Channel.ToString());
             return Results.Ok(await dispatcher.TestAsync(req.Channel, alerts, recipient, ct));
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Zustand der Lizenz.
-        app.MapGet("/api/license/status", () => Results.Ok(Licensing.Snapshot()))
-            .RequireAuthorization("TaskPier.Read");
+        app.MapGet(ApiRoutes.LicenseStatus, () => Results.Ok(Licensing.Snapshot()))
+            .RequireAuthorization(Policies.Read);
 
         // Lizenz mit Schlüssel aktivieren.
-        app.MapPost("/api/license/activate", async (HttpContext ctx, LicenseActivateRequest req,
+        app.MapPost(ApiRoutes.LicenseActivate, async (HttpContext ctx, LicenseActivateRequest req,
             TaskPierStore store, PollTrigger trigger) =>
         {
             if (string.IsNullOrWhiteSpace(req.LicenseKey))
@@ -245,10 +245,10 @@ static class Endpoints
             Audit(ctx, store, "License activation", ok ? $"activated for {req.Email}" : $"refused: {error}");
             if (ok) trigger.Request();
             return ok ? Results.Ok(Licensing.Snapshot()) : Results.BadRequest(new { error });
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Lizenzdatei hochladen.
-        app.MapPost("/api/license/import", async (HttpContext ctx, LicenseImportRequest req,
+        app.MapPost(ApiRoutes.LicenseImport, async (HttpContext ctx, LicenseImportRequest req,
             TaskPierStore store, PollTrigger trigger) =>
         {
             if (string.IsNullOrWhiteSpace(req.Content))
@@ -257,17 +257,17 @@ static class Endpoints
             Audit(ctx, store, "License import", ok ? "imported" : $"refused: {error}");
             if (ok) trigger.Request();
             return ok ? Results.Ok(Licensing.Snapshot()) : Results.BadRequest(new { error });
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
 
         // Testlizenz starten.
-        app.MapPost("/api/license/trial", async (HttpContext ctx, LicenseTrialRequest req,
+        app.MapPost(ApiRoutes.LicenseTrial, async (HttpContext ctx, LicenseTrialRequest req,
             TaskPierStore store, PollTrigger trigger) =>
         {
             var (ok, error) = await Licensing.StartTrialAsync(req?.Email);
             Audit(ctx, store, "Trial", ok ? $"started for {req?.Email}" : $"refused: {error}");
             if (ok) trigger.Request();
             return ok ? Results.Ok(Licensing.Snapshot()) : Results.BadRequest(new { error });
-        }).RequireAuthorization("TaskPier.Change");
+        }).RequireAuthorization(Policies.Change);
     }
 
     /// <summary>Plan und Abdeckung der eingetragenen Server nach dem Lizenzumfang.</summary>

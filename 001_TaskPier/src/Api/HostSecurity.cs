@@ -67,7 +67,7 @@ internal static class RequestGuard
         var host = context.Request.Host;
         // This compares the Host header the client sent, so a call that reaches the port under any
         // other name gets a 400 before authentication or handlers run.
-        if (!LoopbackHost.IsAllowed(host.Value, 56010))
+        if (!LoopbackHost.IsAllowed(host.Value, ServiceDefaults.ApiPort))
         {
             context.Response.StatusCode = 400;
             await context.Response.WriteAsJsonAsync(
@@ -78,7 +78,7 @@ internal static class RequestGuard
         // Presence check, not HTML detection: no browser supplies this header
         // on a plain form submit, so it keeps ambient submissions out of the
         // UI's mutating endpoints without hardcoding the SPA's content type.
-        if (!context.Request.Headers.ContainsKey("X-TaskPier"))
+        if (!context.Request.Headers.ContainsKey(ServiceDefaults.ClientHeader))
         {
             context.Response.StatusCode = 400;
             await context.Response.WriteAsJsonAsync(new ApiError("The X-TaskPier header is missing."));

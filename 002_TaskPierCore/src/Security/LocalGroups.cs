@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Principal;
+using TaskPier.Shared;
 
 namespace TaskPier.Core.Security;
 
@@ -11,9 +12,9 @@ public sealed class LocalGroups
     /// <summary>
     /// Null while the group does not exist on this computer or cannot be translated.
     /// </summary>
-    public SecurityIdentifier? Users => Resolve("TaskPier Users");
+    public SecurityIdentifier? Users => Resolve(ServiceDefaults.UsersGroup);
 
-    public SecurityIdentifier? Admins => Resolve("TaskPier Admins");
+    public SecurityIdentifier? Admins => Resolve(ServiceDefaults.AdminsGroup);
 
     /// <summary>
     /// Cached per group name with a TTL — a group that has not been created yet is a miss not a blank,

@@ -95,11 +95,11 @@ public static class SqlAgentFormats
     /// </summary>
     public static RunOutcome Outcome(int? runStatus) => runStatus switch
     {
-        1 => RunOutcome.Succeeded,
-        0 => RunOutcome.Failed,
-        2 => RunOutcome.Retry,
-        3 => RunOutcome.Canceled,
-        4 => RunOutcome.Running,
+        (int)SqlRunStatus.Succeeded => RunOutcome.Succeeded,
+        (int)SqlRunStatus.Failed => RunOutcome.Failed,
+        (int)SqlRunStatus.Retry => RunOutcome.Retry,
+        (int)SqlRunStatus.Canceled => RunOutcome.Canceled,
+        (int)SqlRunStatus.InProgress => RunOutcome.Running,
         null => RunOutcome.NeverRun,
         _ => RunOutcome.Unknown
     };
@@ -109,11 +109,11 @@ public static class SqlAgentFormats
     /// </summary>
     public static string OutcomeText(int? runStatus) => runStatus switch
     {
-        1 => "Succeeded",
-        0 => "Failed",
-        2 => "Retry",
-        3 => "Canceled",
-        4 => "In progress",
+        (int)SqlRunStatus.Succeeded => "Succeeded",
+        (int)SqlRunStatus.Failed => "Failed",
+        (int)SqlRunStatus.Retry => "Retry",
+        (int)SqlRunStatus.Canceled => "Canceled",
+        (int)SqlRunStatus.InProgress => "In progress",
         _ => runStatus is null ? "Has not run yet" : "Unknown"
     };
 
