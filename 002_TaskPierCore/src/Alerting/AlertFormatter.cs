@@ -181,11 +181,11 @@ public static class AlertFormatter
         if (utc is not { } u) return "none";
         // Marks the value as UTC whatever its Kind, because ConvertTimeFromUtc throws for a
         // Local-kind value.
-        var localized = DateTime.SpecifyKind(u, DateTimeKind.Utc);
-        var local = TimeZoneInfo.ConvertTimeFromUtc(localized, zone);
+        var asUtc = DateTime.SpecifyKind(u, DateTimeKind.Utc);
+        var local = TimeZoneInfo.ConvertTimeFromUtc(asUtc, zone);
         // Offset taken for that moment, so daylight saving is right for each time; for example
         // UTC-05:30 prints as "-05:30", since Duration drops the sign.
-        var off = zone.GetUtcOffset(localized);
+        var off = zone.GetUtcOffset(asUtc);
         string sign = off < TimeSpan.Zero ? "-" : "+";
         return $"{local.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)} (UTC{sign}{off.Duration():hh\\:mm})";
     }

@@ -60,8 +60,8 @@ public sealed class AlertManager
 
         var message = AlertFormatter.Build(decision.Items, nowUtc);
         // Not awaited: the tick returns while delivery runs in the background.
-        var branch = DeliverAsync(decision, message, settings, nowUtc);
-        lock (_gate) _delivery = branch;
+        var delivery = DeliverAsync(decision, message, settings, nowUtc);
+        lock (_gate) _delivery = delivery;
         return decision;
     }
 

@@ -89,10 +89,10 @@ public static partial class AuditDiff
     }
 
     /// <summary>
-    /// Takes old and new poll and rule settings as separate pairs, so argument order matters: op,
-    /// or are the before values, np, nr the after values.
+    /// Takes old and new poll and rule settings as separate pairs, so argument order matters: the
+    /// old pair first, then the new one.
     /// </summary>
-    public static string Rules(PollSettings op, RuleSettings or, PollSettings np, RuleSettings nr)
+    public static string Rules(PollSettings oldPoll, RuleSettings oldRules, PollSettings newPoll, RuleSettings newRules)
     {
         var parts = new List<string>();
         // Default equality per type: a double factor of 1.5 against 1.50 is no change, while 1.5
@@ -102,22 +102,22 @@ public static partial class AuditDiff
             if (!EqualityComparer<T>.Default.Equals(o, n)) parts.Add($"{name} {Str(o)} -> {Str(n)}");
         }
 
-        diff("poll interval (s)", op.IntervalSeconds, np.IntervalSeconds);
-        diff("parallel servers", op.MaxParallelServers, np.MaxParallelServers);
-        diff("server timeout (s)", op.ServerTimeoutSeconds, np.ServerTimeoutSeconds);
-        diff("SQL connect timeout (s)", op.SqlConnectTimeoutSeconds, np.SqlConnectTimeoutSeconds);
-        diff("SQL command timeout (s)", op.SqlCommandTimeoutSeconds, np.SqlCommandTimeoutSeconds);
-        diff("retention (days)", op.RetentionDays, np.RetentionDays);
+        diff("poll interval (s)", oldPoll.IntervalSeconds, newPoll.IntervalSeconds);
+        diff("parallel servers", oldPoll.MaxParallelServers, newPoll.MaxParallelServers);
+        diff("server timeout (s)", oldPoll.ServerTimeoutSeconds, newPoll.ServerTimeoutSeconds);
+        diff("SQL connect timeout (s)", oldPoll.SqlConnectTimeoutSeconds, newPoll.SqlConnectTimeoutSeconds);
+        diff("SQL command timeout (s)", oldPoll.SqlCommandTimeoutSeconds, newPoll.SqlCommandTimeoutSeconds);
+        diff("retention (days)", oldPoll.RetentionDays, newPoll.RetentionDays);
         // Codes are compared as one space-joined string, so the same codes in another order count
         // as a change: "0 1" -> "1 0".
-        diff("success codes", string.Join(" ", or.SuccessCodes), string.Join(" ", nr.SuccessCodes));
-        diff("missed grace (min)", or.MissedGraceMinutes, nr.MissedGraceMinutes);
-        diff("overrun (min)", or.OverrunMinutes, nr.OverrunMinutes);
-        diff("median rule", or.OverrunUseMedian, nr.OverrunUseMedian);
-        diff("median factor", or.OverrunMedianFactor, nr.OverrunMedianFactor);
-        diff("median min runs", or.OverrunMedianMinRuns, nr.OverrunMedianMinRuns);
-        diff("median floor (min)", or.OverrunMedianFloorMinutes, nr.OverrunMedianFloorMinutes);
-        diff("unreachable after polls", or.UnreachableAfterPolls, nr.UnreachableAfterPolls);
+        diff("success codes", string.Join(" ", oldRules.SuccessCodes), string.Join(" ", newRules.SuccessCodes));
+        diff("missed grace (min)", oldRules.MissedGraceMinutes, newRules.MissedGraceMinutes);
+        diff("overrun (min)", oldRules.OverrunMinutes, newRules.OverrunMinutes);
+        diff("median rule", oldRules.OverrunUseMedian, newRules.OverrunUseMedian);
+        diff("median factor", oldRules.OverrunMedianFactor, newRules.OverrunMedianFactor);
+        diff("median min runs", oldRules.OverrunMedianMinRuns, newRules.OverrunMedianMinRuns);
+        diff("median floor (min)", oldRules.OverrunMedianFloorMinutes, newRules.OverrunMedianFloorMinutes);
+        diff("unreachable after polls", oldRules.UnreachableAfterPolls, newRules.UnreachableAfterPolls);
 
         return parts.Count == 0 ? NoChange : string.Join("; ", parts);
     }

@@ -82,18 +82,18 @@ public sealed class SettingsStore
                 _mainBroken = true;
                 Serilog.Log.Error(ex, "TaskPier settings file {File} could not be read", FilePath);
                 // Keep the file that would otherwise be overwritten and lost by the next save.
-                var found = Path.GetFileName(FilePath);
+                var fileName = Path.GetFileName(FilePath);
                 try
                 {
                     // A failure to keep this copy does not stop the recovery from the backup; the
                     // next save moves the broken file aside instead.
                     File.Copy(FilePath, FilePath + ".broken", overwrite: true);
                 }
-                catch (Exception catchEx) when (catchEx is IOException or UnauthorizedAccessException)
+                catch (Exception copyEx) when (copyEx is IOException or UnauthorizedAccessException)
                 {
                     _brokenNotKept = true;
                 }
-                var kept = _brokenNotKept ? $"keeps the broken file as {found}.broken when the settings are next saved" : $"kept the broken file as {found}.broken";
+                var kept = _brokenNotKept ? $"keeps the broken file as {fileName}.broken when the settings are next saved" : $"kept the broken file as {fileName}.broken";
 
                 // The previous save's copy is the nearest thing to what the settings were.
                 try
@@ -104,7 +104,7 @@ public sealed class SettingsStore
                         throw new FileNotFoundException("no backup", BackupPath);
                     _current = Read(BackupPath);
                     LoadError = $"The settings file could not be read ({ex.Message}). TaskPier uses the copy saved before the last change " +
-                                $"({found}.bak, {File.GetLastWriteTime(BackupPath):yyyy-MM-dd HH:mm}) and {kept}. " +
+                                $"({fileName}.bak, {File.GetLastWriteTime(BackupPath):yyyy-MM-dd HH:mm}) and {kept}. " +
                                 "Check the settings and save them to repair the file.";
                 }
                 catch (Exception bex) when (bex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException)

@@ -251,7 +251,7 @@ public sealed class TaskPierStore
         var pa = cmd.Parameters.Add("$a", SqliteType.Integer);
         var po = cmd.Parameters.Add("$o", SqliteType.Text);
         var pc = cmd.Parameters.Add("$c", SqliteType.Integer);
-        var rt = cmd.Parameters.Add("$rt", SqliteType.Text);
+        var prt = cmd.Parameters.Add("$rt", SqliteType.Text);
         var pm = cmd.Parameters.Add("$m", SqliteType.Text);
         foreach (var run in runs)
         {
@@ -262,7 +262,7 @@ public sealed class TaskPierStore
             pa.Value = run.EndApprox ? 1 : 0;
             po.Value = run.Outcome.ToString();
             pc.Value = run.ResultCode ?? (object)DBNull.Value;
-            rt.Value = run.ResultText ?? (object)DBNull.Value;
+            prt.Value = run.ResultText ?? (object)DBNull.Value;
             pm.Value = run.Message ?? (object)DBNull.Value;
             cmd.ExecuteNonQuery();
         }

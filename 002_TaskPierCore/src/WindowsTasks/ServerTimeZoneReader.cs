@@ -36,8 +36,8 @@ public sealed class ServerTimeZoneReader : IServerTimeZone
 		{
 			// CurrentTimeZone is already minutes east of UTC, so unlike the NetRemoteTOD value it
 			// is not negated.
-			int west = WmiCurrentTimeZone(target);
-			return new ServerUtcOffset(TimeSpan.FromMinutes(west), "WMI", null);
+			int east = WmiCurrentTimeZone(target);
+			return new ServerUtcOffset(TimeSpan.FromMinutes(east), "WMI", null);
 		}
 		catch (Exception ex) when (ex is ManagementException or COMException
 			or UnauthorizedAccessException or InvalidOperationException or FormatException or InvalidCastException)
@@ -90,10 +90,10 @@ public sealed class ServerTimeZoneReader : IServerTimeZone
 		var scope = new ManagementScope(@"\\" + server + @"\root\cimv2", options);
 		scope.Connect();
 
-		var searcher_query = new ObjectQuery("SELECT CurrentTimeZone FROM Win32_OperatingSystem");
+		var query = new ObjectQuery("SELECT CurrentTimeZone FROM Win32_OperatingSystem");
 		var enumeration = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(20), ReturnImmediately = false };
 
-		using var searcher = new ManagementObjectSearcher(scope, searcher_query, enumeration);
+		using var searcher = new ManagementObjectSearcher(scope, query, enumeration);
 		using var result = searcher.Get();
 
 		foreach (ManagementBaseObject operatingSystem in result)

@@ -97,7 +97,7 @@ namespace TaskPier.Core.WindowsTasks {
             DateTime nextLocal = t.NextRunTime;
             int missed = SafeMissed(t);
 
-            string? runAs = null, who = null, actions = null, programs = null, description = null;
+            string? runAs = null, triggerText = null, actions = null, programs = null, description = null;
             TaskDefinition? def = null;
             try {                                                       //one Definition pull gives run-as account, trigger/action summaries and the description; each part is disposed after use
                 def = t.Definition;
@@ -112,7 +112,7 @@ namespace TaskPier.Core.WindowsTasks {
                 }
                 TriggerCollection triggers = def.Triggers;
                 try {
-                    who = Join(Each(triggers, x => SafeText(x.ToString())));
+                    triggerText = Join(Each(triggers, x => SafeText(x.ToString())));
                 } finally {
                     SafeDispose(triggers);
                 }
@@ -135,12 +135,12 @@ namespace TaskPier.Core.WindowsTasks {
             } catch (Exception ex) when (ex is UnauthorizedAccessException or COMException or InvalidOperationException) {
                 // The failure text goes into the trigger field only if triggers were not already
                 // read; fields read before the failure are kept.
-                who ??= "(could not read the task's definition: " + ex.Message + ")";
+                triggerText ??= "(could not read the task's definition: " + ex.Message + ")";
             } finally {
                 SafeDispose(def);
             }
 
-            return new RawTask(path, name, folderPath, enabled, state, lastLocal, lastResult, nextLocal, missed, runAs, who, actions, description, programs);
+            return new RawTask(path, name, folderPath, enabled, state, lastLocal, lastResult, nextLocal, missed, runAs, triggerText, actions, description, programs);
         }
 
         /// <summary>Materialises a COM collection: each item is disposed right after the projection that used it.</summary>

@@ -44,7 +44,7 @@ internal sealed class AlertsPanel : UserControl
 
     private readonly Hook _teams;
     private readonly Hook _slack;
-    private readonly Hook _hook;
+    private readonly Hook _webhook;
 
     private readonly Button _save;
     /// <summary>
@@ -108,7 +108,7 @@ internal sealed class AlertsPanel : UserControl
 
         _teams = NewHook();
         _slack = NewHook();
-        _hook = NewHook();
+        _webhook = NewHook();
 
         _save = Ui.Button(
             "Save alert settings",
@@ -128,7 +128,7 @@ internal sealed class AlertsPanel : UserControl
 
         // Groups are docked to the top and added in reverse, because the last docked control ends
         // up at the top; the form reads When, Email, Teams, Slack, Webhook, then Save.
-        Controls.Add(Ui.Group("Webhook (any address that accepts a JSON POST)", HookGrid(_hook, AlertChannel.Webhook, "https://...")));
+        Controls.Add(Ui.Group("Webhook (any address that accepts a JSON POST)", HookGrid(_webhook, AlertChannel.Webhook, "https://...")));
         Controls.Add(
             Ui.Group(
                 "Slack (incoming webhook)",
@@ -219,7 +219,7 @@ internal sealed class AlertsPanel : UserControl
             control.Enabled = canChange;
         }
 
-        foreach (Hook h in new[] { _teams, _slack, _hook })
+        foreach (Hook h in new[] { _teams, _slack, _webhook })
         {
             // The hook hints are left alone because they are read-only labels.
             h.On.Enabled = h.Url.Enabled = h.Clear.Enabled = canChange;
@@ -261,7 +261,7 @@ internal sealed class AlertsPanel : UserControl
 
         LoadHook(_teams, a.Teams);
         LoadHook(_slack, a.Slack);
-        LoadHook(_hook, a.Webhook);
+        LoadHook(_webhook, a.Webhook);
         ShowPasswordHint();
     }
 
@@ -359,7 +359,7 @@ internal sealed class AlertsPanel : UserControl
         a.Email = email;
         a.Teams = EditedHook(_teams);
         a.Slack = EditedHook(_slack);
-        a.Webhook = EditedHook(_hook);
+        a.Webhook = EditedHook(_webhook);
         return a;
     }
 

@@ -15,7 +15,7 @@ internal sealed class ServersPanel : UserControl
     private readonly ListBox _list = new() { Dock = DockStyle.Fill, IntegralHeight = false };
     private readonly TextBox _name = Ui.Text(320);
     private readonly CheckBox _enabled = Ui.Check("Read this server");
-    private readonly CheckBox _ts = Ui.Check("Read Windows Task Scheduler");
+    private readonly CheckBox _taskScheduler = Ui.Check("Read Windows Task Scheduler");
     private readonly CheckBox _microsoft = Ui.Check("Also read \\Microsoft\\ tasks (Windows' own; hundreds of them)");
     private readonly DataGridView _instances = new()
     {
@@ -100,7 +100,7 @@ internal sealed class ServersPanel : UserControl
         Ui.Row(grid, "Server name", _name, null);
         Ui.Row(grid, "", Ui.Hint("Full DNS name, e.g. SQL01.corp.local (localhost = this computer)"), null);
         Ui.Row(grid, "", _enabled, null);
-        Ui.Row(grid, "Task Scheduler", _ts, null);
+        Ui.Row(grid, "Task Scheduler", _taskScheduler, null);
         Ui.Row(grid, "", _microsoft, null);
         Ui.Row(grid, "Notes", _notes, null);
 
@@ -161,7 +161,7 @@ internal sealed class ServersPanel : UserControl
         _canChange = canChange;
         _add.Enabled = _remove.Enabled = _testButton.Enabled = _save.Enabled = canChange;
         _name.ReadOnly = _notes.ReadOnly = !canChange;
-        _enabled.Enabled = _ts.Enabled = _microsoft.Enabled = canChange;
+        _enabled.Enabled = _taskScheduler.Enabled = _microsoft.Enabled = canChange;
         _instances.ReadOnly = !canChange;
         _instances.AllowUserToAddRows = _instances.AllowUserToDeleteRows = canChange;
     }
@@ -285,7 +285,7 @@ internal sealed class ServersPanel : UserControl
         ServerConfig server = _servers[_shown];
         server.Name = _name.Text.Trim();
         server.Enabled = _enabled.Checked;
-        server.ReadTaskScheduler = _ts.Checked;
+        server.ReadTaskScheduler = _taskScheduler.Checked;
         server.IncludeMicrosoftTasks = _microsoft.Checked;
         server.Notes = string.IsNullOrWhiteSpace(_notes.Text) ? null : _notes.Text.Trim();
         // EndEdit pushes a grid cell that is still being edited into its value; without it the
@@ -317,7 +317,7 @@ internal sealed class ServersPanel : UserControl
             ServerConfig? server = _shown >= 0 && _shown < _servers.Count ? _servers[_shown] : null;
             _name.Text = server?.Name ?? "";
             _enabled.Checked = server?.Enabled ?? true;
-            _ts.Checked = server?.ReadTaskScheduler ?? true;
+            _taskScheduler.Checked = server?.ReadTaskScheduler ?? true;
             _microsoft.Checked = server?.IncludeMicrosoftTasks ?? false;
             _notes.Text = server?.Notes ?? "";
             _instances.Rows.Clear();
