@@ -36,11 +36,11 @@ internal sealed class MainForm : Form
         Dock = DockStyle.Top, Padding = new Padding(10, 6, 10, 6), Visible = false,
     };
     private readonly Label _service = new() { AutoSize = true, Margin = new Padding(8, 9, 16, 3) };
-    private readonly TaskPier_UI.Panels.JobsPanel _jobs;
-    private readonly TaskPier_UI.Panels.ServersPanel _servers;
-    private readonly TaskPier_UI.Panels.AlertsPanel _alerts;
-    private readonly TaskPier_UI.Panels.RulesPanel _rules;
-    private readonly TaskPier_UI.Panels.AuditPanel _audit;
+    private readonly JobsPanel _jobs;
+    private readonly ServersPanel _servers;
+    private readonly AlertsPanel _alerts;
+    private readonly RulesPanel _rules;
+    private readonly AuditPanel _audit;
     private readonly ServiceLicenseAdapter _licenseAdapter;
     private readonly LicensePanel _licensePanel;
     private readonly UpdateBanner? _banner;
@@ -68,11 +68,11 @@ internal sealed class MainForm : Form
         MinimumSize = new Size(900, 560);
         StartPosition = FormStartPosition.CenterScreen;
 
-        _jobs = new TaskPier_UI.Panels.JobsPanel(client);
-        _servers = new TaskPier_UI.Panels.ServersPanel(client);
-        _alerts = new TaskPier_UI.Panels.AlertsPanel(client);
-        _rules = new TaskPier_UI.Panels.RulesPanel(client);
-        _audit = new TaskPier_UI.Panels.AuditPanel(client);
+        _jobs = new JobsPanel(client);
+        _servers = new ServersPanel(client);
+        _alerts = new AlertsPanel(client);
+        _rules = new RulesPanel(client);
+        _audit = new AuditPanel(client);
         _licenseAdapter = LicenseScreen.CreateAdapter(client.Http, () => client.BaseUrl);
         _licensePanel = new LicensePanel(_licenseAdapter) { Dock = DockStyle.Fill };
         _jobsPage = Page("Jobs", _jobs);
@@ -346,12 +346,10 @@ internal sealed class MainForm : Form
             // The plan is only updated on success, so a failed call leaves the last plan shown.
             _servers.SetPlan(summaryResult.Value?.Plan);
         }
-        var notChecking = NotCheckingText(summaryResult.Value);
-        _notLicensed.Text = notChecking ?? "";
+        _notLicensed.Text = NotCheckingText(summaryResult.Value) ?? "";
         // Visibility follows the text, so an empty message hides the line.
         _notLicensed.Visible = _notLicensed.Text.Length > 0;
-        var problems = ProblemsText(summaryResult.Value);
-        _problems.Text = problems ?? "";
+        _problems.Text = ProblemsText(summaryResult.Value) ?? "";
         _problems.Visible = _problems.Text.Length > 0;
     }
 

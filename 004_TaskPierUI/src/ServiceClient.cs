@@ -87,10 +87,7 @@ internal sealed class ServiceClient
 
     /// <summary>Return an error message, or null when the service accepted the request.</summary>
     public async Task<string?> PollNowAsync()
-    {
-        var r = await SendAsync<object>(HttpMethod.Post, ApiRoutes.PollNow, new PollRequest());
-        return r.Error;
-    }
+        => (await SendAsync<object>(HttpMethod.Post, ApiRoutes.PollNow, new PollRequest())).Error;
 
     // ----- transport ---------------------------------------------------------
 

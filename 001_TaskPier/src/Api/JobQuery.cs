@@ -42,7 +42,9 @@ internal static class JobQuery
 		bool NotChecked(TaskPier.Core.Storage.StoredJob j) => notChecked is not null && !plan!.IsChecked(j.Job.SourceKey);
 
 		// Jobs that are not being checked keep their last known state but are shown as stale.
-		var views = jobs.Select(j => checking && !NotChecked(j) || j.Status == JobStatus.Disabled ? j : AsStale(j))
+		// Attention first, then stale, then the rest, each group ordered by server, source and
+		// name ignoring case.
+		return jobs.Select(j => checking && !NotChecked(j) || j.Status == JobStatus.Disabled ? j : AsStale(j))
 			.Where(j => !problemsOnly || j.Problems.Count > 0 || j.Status is JobStatus.Problem or JobStatus.Stale)
 			.Where(j => string.IsNullOrWhiteSpace(server) || string.Equals(j.Job.Server, server.Trim(), StringComparison.OrdinalIgnoreCase))
 			.Where(j => src is null || j.Job.Source == src)
@@ -57,9 +59,6 @@ internal static class JobQuery
 			.ThenBy(v => v.Job.Server, StringComparer.OrdinalIgnoreCase)
 			.ThenBy(v => v.Job.SourceName, StringComparer.OrdinalIgnoreCase)
 			.ThenBy(v => v.Job.Name, StringComparer.OrdinalIgnoreCase).ToList();
-		// Attention first, then stale, then the rest, each group ordered by server, source and
-		// name ignoring case.
-		return views;
 	}
 
 	// A result the service is no longer sure of is shown as it is: stale, last known reading attached.

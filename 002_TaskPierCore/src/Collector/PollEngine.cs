@@ -215,7 +215,7 @@ public sealed class PollEngine(
                 // Durations are queried only for running jobs with median overrun turned on. That
                 // saves one database query for each idle job.
                 var durations = s.Rules.OverrunUseMedian && job.IsRunning
-                    ? (IReadOnlyList<double>)store.RecentDurations(job.Key, 20) : [];
+                    ? store.RecentDurations(job.Key, 20) : [];
                 var evaluation = RuleEngine.Evaluate(
                     new JobRuleInput { Job = job, Tracking = tracking, RecentDurations = durations, Override = ov },
                     s.Rules, successCodes, now);

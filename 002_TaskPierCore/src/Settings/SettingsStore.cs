@@ -217,9 +217,7 @@ public sealed class SettingsStore
         // actually saved.
         var (saved, error) = Update(s =>
         {
-            var (merged, cleanup) = Merge(s.Alerts, incoming);
-            changed = merged;
-            cleared = cleanup;
+            (changed, cleared) = Merge(s.Alerts, incoming);
             return null;
         });
         return saved != null

@@ -63,7 +63,7 @@ public static class SqlAgentMapper
                 LastRunUtc = lastStart,
                 LastDurationSeconds = lastDuration?.TotalSeconds,
                 LastEndUtc = lastStart is { } start && lastDuration is { } length ? start + length : null,
-                LastResultCode = outcome is { } oc ? oc : null,
+                LastResultCode = outcome,
                 LastResultText = SqlAgentFormats.OutcomeText(outcome),
                 LastMessage = row.LastMessage,
                 LastOutcome = SqlAgentFormats.Outcome(outcome),

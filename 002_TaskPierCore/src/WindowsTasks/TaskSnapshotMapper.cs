@@ -25,7 +25,7 @@ namespace TaskPier.Core.WindowsTasks {
             long code = (uint)raw.LastResult;
             bool running = string.Equals(raw.State, "Running", StringComparison.OrdinalIgnoreCase);  //Task Scheduler keeps the last finished code in LastTaskResult while a new instance is running, so the live state decides, not the result value alone
             DateTime? lastUtc = lastLocal is { } l ? toUtc(l) : null;
-            var snap = new JobSnapshot {
+            return new JobSnapshot {
                 Server          = server,
                 Source          = JobSource.TaskScheduler,
                 JobId           = raw.Path,
@@ -44,10 +44,9 @@ namespace TaskPier.Core.WindowsTasks {
                 RunAs           = raw.RunAs,
                 Triggers        = raw.Triggers,
                 Actions         = raw.Actions,
-                ActionPrograms  = raw.Programs
+                ActionPrograms  = raw.Programs,
+                Description     = raw.Description
             };
-            snap.Description = raw.Description;
-            return snap;
         }
 
         public static RunOutcome Outcome(bool hasRun, bool running, long code, IReadOnlySet<long> successCodes) {

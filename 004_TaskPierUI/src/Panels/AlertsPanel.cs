@@ -336,27 +336,26 @@ internal sealed class AlertsPanel : UserControl
                                   ReminderHours = (int)_reminder.Value
                               };
 
-        EmailChannelSettings email = new()
+        a.Email = new()
+                      {
+                          Enabled = _emailOn.Checked,
+                          Host = _host.Text.Trim(),
+                          Port = (int)_port.Value,
+                          Security = _security.SelectedIndex switch
                                          {
-                                             Enabled = _emailOn.Checked,
-                                             Host = _host.Text.Trim(),
-                                             Port = (int)_port.Value,
-                                             Security = _security.SelectedIndex switch
-                                                            {
-                                                                0 => EmailSecurity.None,
-                                                                2 => EmailSecurity.SslOnConnect,
-                                                                _ => EmailSecurity.StartTls
-                                                            },
-                                             UserName = _user.Text.Trim(),
-                                             Password = Secret(_password.Text, _passwordClear.Checked),
-                                             From = _from.Text.Trim(),
-                                             To = _to.Text.Split(
-                                                                 [';', ','],
-                                                                 StringSplitOptions.RemoveEmptyEntries)
-                                                             .Select(t => t.Trim()).Where(t => t.Length > 0).ToList()
-                                         };
+                                             0 => EmailSecurity.None,
+                                             2 => EmailSecurity.SslOnConnect,
+                                             _ => EmailSecurity.StartTls
+                                         },
+                          UserName = _user.Text.Trim(),
+                          Password = Secret(_password.Text, _passwordClear.Checked),
+                          From = _from.Text.Trim(),
+                          To = _to.Text.Split(
+                                              [';', ','],
+                                              StringSplitOptions.RemoveEmptyEntries)
+                                          .Select(t => t.Trim()).Where(t => t.Length > 0).ToList()
+                      };
 
-        a.Email = email;
         a.Teams = EditedHook(_teams);
         a.Slack = EditedHook(_slack);
         a.Webhook = EditedHook(_webhook);
