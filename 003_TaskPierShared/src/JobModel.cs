@@ -97,7 +97,7 @@ public enum ProblemKind
     Missed,
     Overrun,
     SourceDown,
-    /// <summary>A server's job source stopped answering for too long.</summary>
+    /// <summary>TaskPier itself is not checking jobs (no licence or trial, or its settings could not be read).</summary>
     NotChecking,
     /// <summary>This computer monitors more servers than its plan covers. Unattributed.</summary>
     PlanLimit
@@ -130,8 +130,8 @@ public sealed class JobView
     public List<JobProblem> Problems { get; set; } = new();
     public DateTime LastSeenUtc { get; set; }
     public JobOverride? Override { get; set; }
-    /// <summary>Set when the server's source has been unreachable too long to trust this job's
-    /// last answer — always means "old", never "broken" (the job itself is fine).</summary>
+    /// <summary>Set when the plan leaves this job's server unchecked, to the reason that names the
+    /// plan's limit — always means "old", never "broken" (the job itself is fine).</summary>
     public string? NotChecked { get; set; }
 }
 

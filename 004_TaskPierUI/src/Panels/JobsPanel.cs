@@ -302,7 +302,7 @@ internal sealed class JobsPanel : UserControl
         Status?.Invoke($"{jobs.Count} job(s) shown, {jobs.Count(j => j.Status == JobStatus.Problem)} with problems.", false);
         // Reloading the grid (after every check) fires selection-changed on the restored row,
         // but that fires while the grid is still updating, so the detail pane is not repainted
-        // on every check and IsRunning/IsStuck go stale. Re-read the selection once now that
+        // on every check and its running time goes stale. Re-read the selection once now that
         // the grid is stable.
         if (_grid.SelectedRows.Count > 0 && IsHandleCreated)
             _ = ShowSelectedAsync();
