@@ -17,7 +17,7 @@ static class Endpoints
 {
     /// <summary>Die Produkt-Version für API und Oberfläche.</summary>
     public static string Version { get; } = typeof(Endpoints).Assembly
-        .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
         ?.InformationalVersion.Split('+')[0]
         ?? typeof(Endpoints).Assembly.GetName().Version?.ToString() ?? "";
 
@@ -271,13 +271,13 @@ static class Endpoints
     }
 
     /// <summary>Plan und Abdeckung der eingetragenen Server nach dem Lizenzumfang.</summary>
-    internal static (ServerPlanInfo Info, Core.Plans.PlanCoverage Coverage) PlanFor(TaskPierSettings s)
+    internal static (ServerPlanInfo Info, PlanCoverage Coverage) PlanFor(TaskPierSettings s)
     {
         var (plan, limit) = Licensing.Plan();
         // Coverage is calculated from the servers as entered against the licence limit, so servers
         // over the limit can be marked as not checked without being removed from the settings.
-        var coverage = Core.Plans.ServerPlan.Evaluate(s.Servers, limit);
-        return (Core.Plans.ServerPlan.Describe(plan, coverage), coverage);
+        var coverage = ServerPlan.Evaluate(s.Servers, limit);
+        return (ServerPlan.Describe(plan, coverage), coverage);
     }
 
     /// <summary>Schreibt eine Veränderung mit Konto und Zeit in die Prüfspur;

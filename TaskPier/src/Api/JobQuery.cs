@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
+using TaskPier.Core.Plans;
+using TaskPier.Core.Storage;
 using TaskPier.Shared;
 
 namespace TaskPier.Api;
@@ -21,10 +23,10 @@ internal static class JobQuery
 	/// arguments hidden.
 	/// </param>
 	public static List<JobView> Views(
-		IEnumerable<TaskPier.Core.Storage.StoredJob> jobs,
+		IEnumerable<StoredJob> jobs,
 		IEnumerable<JobOverride> overrides, bool problemsOnly, string? server,
 		string? source, string? text, bool fullDetail = true, bool checking = true,
-		TaskPier.Core.Plans.PlanCoverage? plan = null)
+		PlanCoverage? plan = null)
 	{
 		// Several overrides for one job collapse to the last one given, so later entries win.
 		var ov = overrides.GroupBy(o => o.JobKey, StringComparer.Ordinal)
@@ -39,7 +41,7 @@ internal static class JobQuery
 
 		// Without a not-checked reason no job is flagged, even when the plan does not cover its
 		// source.
-		bool NotChecked(TaskPier.Core.Storage.StoredJob j) => notChecked is not null && !plan!.IsChecked(j.Job.SourceKey);
+		bool NotChecked(StoredJob j) => notChecked is not null && !plan!.IsChecked(j.Job.SourceKey);
 
 		// Jobs that are not being checked keep their last known state but are shown as stale.
 		// Attention first, then stale, then the rest, each group ordered by server, source and
@@ -62,7 +64,7 @@ internal static class JobQuery
 	}
 
 	// A result the service is no longer sure of is shown as it is: stale, last known reading attached.
-	private static TaskPier.Core.Storage.StoredJob AsStale(TaskPier.Core.Storage.StoredJob j) =>
+	private static StoredJob AsStale(StoredJob j) =>
 		new() { Job = j.Job, Status = JobStatus.Stale, Problems = j.Problems, LastSeenUtc = j.LastSeenUtc, Tracking = j.Tracking };
 
 	public static JobSnapshot WithoutArguments(JobSnapshot job)
@@ -97,9 +99,9 @@ internal static class JobQuery
 	/// </summary>
 	/// <param name="plan">Reported as-is.</param>
 	public static ServiceSummary Summary(
-		IReadOnlyList<TaskPier.Core.Storage.StoredJob> jobs, IReadOnlyList<SourceStatus> sources,
+		IReadOnlyList<StoredJob> jobs, IReadOnlyList<SourceStatus> sources,
 		bool allowed, string? note, DateTime? lastPoll, DateTime? nextPoll, bool polling, string version,
-		IEnumerable<string>? problems = null, ServerPlanInfo? plan = null, TaskPier.Core.Plans.PlanCoverage? coverage = null)
+		IEnumerable<string>? problems = null, ServerPlanInfo? plan = null, PlanCoverage? coverage = null)
 	{
 		// Against a plan only the established servers are this service's job to judge.
 		var checkedJobs = coverage is null ? jobs : jobs.Where(j => coverage.IsChecked(j.Job.SourceKey)).ToList();
